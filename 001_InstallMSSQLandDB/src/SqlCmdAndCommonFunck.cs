@@ -15,7 +15,6 @@ using Ionic.Zip;
 using Microsoft.SqlServer.Management.Smo;
 using log4net;
 
-using FoisServer;
 
 using UpdatePackage;
 #endregion
@@ -605,7 +604,7 @@ namespace InstallMSSQLandDB
 		public bool CreateAppConfig(string DestFileFullName)
 		{
 			bool bFuncResult = false;
-			string sPathAndFileSrc = Application.StartupPath + @"\" + @"Script" + @"\" + "BP_App_config.shb";
+			string sPathAndFileSrc = Application.StartupPath + @"\" + @"SCRIPT" + @"\" + "BP_App_config.shb";
 			string sPathAndFileDest = DestFileFullName + @"BP_App.config";
 			if (File.Exists(sPathAndFileDest))
 				File.Delete(sPathAndFileDest);

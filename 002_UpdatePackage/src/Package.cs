@@ -45,10 +45,10 @@ namespace UpdatePackage
         {
             ReportOnlyError = true;//по умолчанию
             ReportOnlyError = true;//по умолчанию
-            DatabaseInfo = new UpdatePackage.Database();
-            SoftwareInfo = new UpdatePackage.Software();
-            LicenseInfo = new UpdatePackage.License();
-            ComponentsInfo = new UpdatePackage.Components();
+            DatabaseInfo = new Database();
+            SoftwareInfo = new Software();
+            LicenseInfo = new License();
+            ComponentsInfo = new Components();
         }
 
         #region Регистрация событий

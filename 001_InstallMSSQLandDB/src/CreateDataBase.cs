@@ -174,10 +174,9 @@ namespace InstallMSSQLandDB
         {
             bool bRes = false;
 
-            // The path is built by plain concatenation onto the working directory with no
-            // separator check, so the result depends on how the process was started. A missing
-            // file makes ReadAllText throw rather than return false.
-            String sSqlPath = Environment.CurrentDirectory + @".\SCRIPT\CreateTable.sql";
+            // The script is read from SCRIPT beside the program, as its siblings read theirs. A
+            // missing file makes ReadAllText throw rather than return false.
+            String sSqlPath = Application.StartupPath + @"\SCRIPT\CreateTable.sql";
 
             String sSql = System.IO.File.ReadAllText(sSqlPath);
             // Every "@param" in the script text is replaced with the raw database name, with no

@@ -127,14 +127,13 @@ namespace InstallMSSQLandDB
         public bool CreateUsersDbfromList(string sNameDB, SqlConnection sqlConn, ParserXml parser, ref string ErrMess)
         {
             bool rs = false;
-            sList = "";
+            sList = parser.UsersList;
             string sPath = Application.StartupPath + "\\\\SCRIPT\\\\CREATEUSER1.sql";
             string script = File.ReadAllText(sPath, Encoding.Default);
             sPath = Application.StartupPath + "\\\\SCRIPT\\\\CREATEUSER2.sql";
             string script1 = File.ReadAllText(sPath, Encoding.Default);
             ErrMess = "";
-            // sList was set to "" just above, so Substring(0, -1) throws
-            // ArgumentOutOfRangeException before any user is processed.
+            // The list from the settings ends with ';', which is dropped here.
             string sVr = sList.Substring(0, (sList.Length - 1));
             // Each ';' entry is read as "name,password,db1:db2", and the login is linked to every
             // database listed after the second comma.
@@ -180,11 +179,10 @@ namespace InstallMSSQLandDB
         public bool CreateUsers(string sNameDB, SqlConnection sqlConn, ref string ErrMess)
         {
             bool rs = false;
-            // These are bare relative paths, so the scripts are looked up in the current working
-            // directory, not in the SCRIPT folder.
-            string sPath = "CREATEUSER1.sql";
+            // The scripts are read from the SCRIPT folder beside the program.
+            string sPath = Application.StartupPath + "\\SCRIPT\\CREATEUSER1.sql";
             string script = File.ReadAllText(sPath, Encoding.Default);
-            sPath = "CREATEUSER2.sql";
+            sPath = Application.StartupPath + "\\SCRIPT\\CREATEUSER2.sql";
             string script1 = File.ReadAllText(sPath, Encoding.Default);
             ErrMess = "";
             string sql = script.Replace("@NAME", "BP_ADMIN");

@@ -7,7 +7,7 @@ namespace InstallMSSQLandDB
     /// <summary>
     /// Читает файл настроек установки: список баз данных, каждая в узле со своим ключом, например
     /// &lt;UPDATE NameDB="BP_UPDATE" Users="BP_UPDATER" psw="..." shablonScr="UPDATE" PathScr="SCRIPT\UPDATE"/&gt;.
-    /// Users и psw - списки через запятую в одном порядке.
+    /// Users и psw - списки через запятую в одном порядке. Корень несет список входов UsersList.
     /// </summary>
     class ParserXml
     {
@@ -26,6 +26,8 @@ namespace InstallMSSQLandDB
 
         public List<string> ListNode = new List<string>();   // ключи баз данных в порядке файла
 
+        public string UsersList = "";   // атрибут UsersList корня: "имя,пароль,БД1:БД2;" для каждого входа
+
         public bool LoadXml(string sNameFile, ref string sMess)
         {
             ListNode.Clear();
@@ -40,6 +42,7 @@ namespace InstallMSSQLandDB
                 return false;
             }
 
+            UsersList = doc.DocumentElement.GetAttribute("UsersList");
             foreach (XmlNode node in doc.DocumentElement.ChildNodes)
                 if (node.NodeType == XmlNodeType.Element)
                     ListNode.Add(node.Name);

@@ -1,0 +1,2 @@
+﻿-- Вход @NAME с паролем @PSW
+CREATE LOGIN [@NAME] WITH PASSWORD = N'@PSW', CHECK_POLICY = OFF

@@ -1,0 +1,5 @@
+﻿-- Пользователь @NAME для входа @NAME с ролью db_owner
+CREATE USER [@NAME] FOR LOGIN [@NAME]
+GO
+EXEC sp_addrolemember N'db_owner', N'@NAME'
+GO

@@ -23,7 +23,7 @@ namespace UpdatePackage
 
             // When no properties were parsed, VersionNumber stays empty and VersionDateTime stays
             // null.
-            if (appProductVersionProperties.Properties.Count > 0)
+            if (appProductVersionProperties.Properties != null && appProductVersionProperties.Properties.Count > 0)
             {
                 set_versionNumber();
                 set_versionDateTime();

@@ -8,7 +8,7 @@ namespace Tests
     /// <summary>
     /// Answers the modal dialogs (message boxes, MessBox) that open on the test's thread, as a user
     /// would: a timer finds each new modal form, records its caption, text and buttons, and clicks
-    /// the button whose text is next in the queue (Cancel/close when the queue is empty).
+    /// the button whose text (or DialogResult) is next in the queue (Cancel/close when the queue is empty).
     /// </summary>
     sealed class Dialogs : IDisposable
     {
@@ -38,7 +38,7 @@ namespace Tests
                 handled.Add(form);
                 Seen.Add(form.Text + " | " + FormText(form) + " | " + string.Join(",", buttons.Select(b => b.Text)));
                 string answer = answers.Count > 0 ? answers.Dequeue() : null;
-                Button button = buttons.FirstOrDefault(b => b.Text == answer)
+                Button button = buttons.FirstOrDefault(b => b.Text == answer || b.DialogResult.ToString() == answer)
                     ?? buttons.FirstOrDefault(b => b.DialogResult == DialogResult.Cancel || b.DialogResult == DialogResult.No)
                     ?? buttons.Last();
                 button.PerformClick();

@@ -2,6 +2,7 @@
 # Builds everything and runs the tests under Mono (see README). Prints the runner's summary.
 set -eu
 cd "$(dirname "$0")/.."
+dotnet build stubs/SqlServer -nologo -v q
 dotnet build tests/tests.csproj -nologo -v q
 out=tests/bin/Debug/net48
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472)

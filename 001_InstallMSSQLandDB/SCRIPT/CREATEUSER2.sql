@@ -2,4 +2,3 @@
 CREATE USER [@NAME] FOR LOGIN [@NAME]
 GO
 EXEC sp_addrolemember N'db_owner', N'@NAME'
-GO

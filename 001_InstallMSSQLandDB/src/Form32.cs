@@ -41,6 +41,7 @@ namespace InstallMSSQLandDB
         internal TextBox txtPassword = new TextBox();
         internal Button btnConnect = new Button();
 
+        internal TabControl tabs = new TabControl();
         internal TextBox txtSettings = new TextBox();
         internal TextBox txtAppFolder = new TextBox();
         internal CheckBox chkRecreate = new CheckBox();
@@ -98,7 +99,7 @@ namespace InstallMSSQLandDB
             txtLogin.Text = "sa";
             txtPassword.PasswordChar = '*';
 
-            TabControl tabs = new TabControl { Dock = DockStyle.Fill };
+            tabs.Dock = DockStyle.Fill;
             TabPage tabInstall = new TabPage("Установка");
             TabPage tabService = new TabPage("Обслуживание");
             TabPage tabUsers = new TabPage("Пользователи");

@@ -481,6 +481,8 @@ namespace InstallMSSQLandDB
         bool InstallPackage()
         {
             string sFile = "";
+            // Папка Soft рядом с программой, где ищется пакет; без нее пакет выбирается в диалоге
+            Directory.CreateDirectory(Application.StartupPath + "\\Soft");
             if (!oSqlComm.CheckSetupUp(ref sFile))
             {
                 WriteLog("*** Пакет обновлений не выбран.");

@@ -96,7 +96,7 @@ namespace Microsoft.SqlServer.Management.Common
 
         public override string ToString()
         {
-            return Error.Message;
+            return Error == null ? "" : Error.Message;
         }
     }
 }

@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using InstallMSSQLandDB;
-using Ionic.Zip;
 using UpdatePackage;
 using Xunit;
 
@@ -82,20 +80,18 @@ namespace Tests
 
         // ---- packages built here with DotNetZip (as in LibraryTests) ----
 
-        static string PasswordFor(string fileName)
-        {
-            FieldInfo f = typeof(UpdatePackage.UpdatePackage).GetField("passwordPrefix", BindingFlags.NonPublic | BindingFlags.Static);
-            string[] parts = fileName.Split('-');
-            return (string)f.GetRawConstantValue() + parts[1].Replace(".", "") + parts[2].Replace(".", "");
-        }
-
         static string Names(string outer, string inner, string[] names, string extra = "")
         {
             return names == null ? "" : "  <" + outer + " Count=\"" + names.Length + "\">" + string.Concat(names.Select(n => "<" + inner + " Name=\"" + n + "\"" + extra + "/>")) + "</" + outer + ">\n";
         }
 
         /// <summary>The Database section: each script's number, type and key come from its name NNNN-TYPE-KEY.sql.</summary>
-        static string DbXml(bool uploadScripts, params string[] scripts)
+        internal static string UpdateInfo(string sections)
+        {
+            return "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<updateInfo>\n" + sections + "</updateInfo>\n";
+        }
+
+        internal static string DbXml(bool uploadScripts, params string[] scripts)
         {
             StringBuilder sb = new StringBuilder(" <Database VersionNumber=\"2.1\" VersionDate=\"13.03.2024\" FolderName=\"Database\" uploadScriptFiles=\"" + uploadScripts.ToString().ToLower() + "\">\n  <ScriptsFiles Count=\"" + scripts.Length + "\">\n");
             foreach (string s in scripts)
@@ -106,7 +102,7 @@ namespace Tests
             return sb.Append("  </ScriptsFiles>\n </Database>\n").ToString();
         }
 
-        static string SoftXml(bool moduleBuild, bool clear, string[] addFolders, string[] addFiles, string[] removeFolders = null, string[] removeFiles = null)
+        internal static string SoftXml(bool moduleBuild, bool clear, string[] addFolders, string[] addFiles, string[] removeFolders = null, string[] removeFiles = null)
         {
             return " <Software VersionNumber=\"1.4.0\" VersionDateTime=\"12.03.2024 10:20:30\" FolderName=\"Software\" ClearBeforeUpdate=\"" + clear.ToString().ToLower() + "\" ModuleBuild=\"" + moduleBuild.ToString().ToLower() + "\">\n" +
                 Names("AddFolders", "AddFolder", addFolders) +
@@ -121,16 +117,7 @@ namespace Tests
             const string name = "Update-1.4.0-2.1.bpu";
             string folder = Path.Combine(dir, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
-            using (ZipFile zip = new ZipFile())
-            {
-                zip.AlternateEncoding = Encoding.GetEncoding(866);
-                zip.AlternateEncodingUsage = ZipOption.Always;
-                zip.Password = PasswordFor(name);
-                zip.Encryption = EncryptionAlgorithm.WinZipAes256;
-                zip.AddEntry("updateInfo.xml", Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<updateInfo>\n" + sections + "</updateInfo>\n"));
-                foreach (KeyValuePair<string, byte[]> e in entries) zip.AddEntry(e.Key, e.Value);
-                zip.Save(Path.Combine(folder, name));
-            }
+            PackageFile.Save(Path.Combine(folder, name), PackageFile.PasswordFor(name), UpdateInfo(sections), entries);
             UpdatePackage.UpdatePackage up = new UpdatePackage.UpdatePackage();
             up.UpdatePackage_RegisterEvent(On);
             up.FileFullName = Path.Combine(folder, name);

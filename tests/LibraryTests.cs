@@ -104,28 +104,9 @@ namespace Tests
         const string PackageName = "Update-1.4.0-2.1.bpu";
         const string CyrillicScript = "Database/0002-PROC-FOIS_скрипт.sql";
 
-        /// <summary>The password as UpdatePackage forms it: its prefix + the 2nd and 3rd '-' fields of the name without dots.</summary>
-        static string PasswordFor(string fileName)
-        {
-            FieldInfo f = typeof(UpdatePackage.UpdatePackage).GetField("passwordPrefix", BindingFlags.NonPublic | BindingFlags.Static);
-            string[] parts = fileName.Split('-');
-            return (string)f.GetRawConstantValue() + parts[1].Replace(".", "") + parts[2].Replace(".", "");
-        }
-
-        /// <summary>Writes an AES-256 package with names in code page 866: the description and an entry per name.</summary>
         static string BuildPackage(string file, string password, IEnumerable<string> names)
         {
-            using (ZipFile zip = new ZipFile())
-            {
-                zip.AlternateEncoding = Encoding.GetEncoding(866);
-                zip.AlternateEncodingUsage = ZipOption.Always;
-                zip.Password = password;
-                zip.Encryption = EncryptionAlgorithm.WinZipAes256;
-                zip.AddEntry("updateInfo.xml", Encoding.UTF8.GetBytes(GoodXml));
-                foreach (string n in names) zip.AddEntry(n, Encoding.UTF8.GetBytes("-- " + n));
-                zip.Save(file);
-            }
-            return file;
+            return PackageFile.Save(file, password, GoodXml, names.Select(n => new KeyValuePair<string, byte[]>(n, Encoding.UTF8.GetBytes("-- " + n))));
         }
 
         UpdatePackage.UpdatePackage Open(string file, string tmp)
@@ -143,7 +124,7 @@ namespace Tests
         [InlineData(true, false, false, false, true)]  // database skipped, software only
         public void Package_OpensAndExtractsOnlyNeededSections(bool dbSkip, bool uploadScripts, bool softSkip, bool dbOut, bool softOut)
         {
-            string file = BuildPackage(Path.Combine(dir, PackageName), PasswordFor(PackageName),
+            string file = BuildPackage(Path.Combine(dir, PackageName), PackageFile.PasswordFor(PackageName),
                 new[] { "Database/0001-TABLE-FOIS.sql", CyrillicScript, "Software/bin/app.exe", "Other/readme.txt" });
             string tmp = Path.Combine(dir, "tmp");
             // Leftovers of an earlier run go, update.log stays.
@@ -176,7 +157,7 @@ namespace Tests
         public void Package_RenamedFileGivesWrongPassword()
         {
             // Built for 1.4.0-2.1 but named 1.5.0: the password formed from the name no longer opens it.
-            string file = BuildPackage(Path.Combine(dir, "Update-1.5.0-2.1.bpu"), PasswordFor(PackageName), new[] { CyrillicScript });
+            string file = BuildPackage(Path.Combine(dir, "Update-1.5.0-2.1.bpu"), PackageFile.PasswordFor(PackageName), new[] { CyrillicScript });
             UpdatePackage.UpdatePackage up = Open(file, Path.Combine(dir, "tmp"));
 
             Assert.False(up.PackageInfo_Load());
@@ -187,7 +168,7 @@ namespace Tests
         [Fact]
         public void Extract_RefusesEntryOutsideFolder()
         {
-            string file = BuildPackage(Path.Combine(dir, PackageName), PasswordFor(PackageName),
+            string file = BuildPackage(Path.Combine(dir, PackageName), PackageFile.PasswordFor(PackageName),
                 new[] { "Database/0001-TABLE-FOIS.sql", "Database/../../evil.txt" });
             string tmp = Path.Combine(dir, "tmp");
             UpdatePackage.UpdatePackage up = Open(file, tmp);

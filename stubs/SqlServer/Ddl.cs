@@ -40,7 +40,7 @@ sealed partial class Session
                 foreach (var n in dd.Databases)
                 {
                     var d = srv.Db(n.Value);
-                    if (d == null) { if (dd.IsIfExists) continue; throw new SqlErr(3701, $"Cannot drop the database '{n.Value}', because it does not exist or you do not have permission."); }
+                    if (d == null) throw new SqlErr(3701, $"Cannot drop the database '{n.Value}', because it does not exist or you do not have permission.");
                     if (d.Id == 1) throw new SqlErr(3708, $"Cannot drop the database '{d.Name}' because it is a system database.");
                     if (d.Id == Db) throw new SqlErr(3702, $"Cannot drop database \"{d.Name}\" because it is currently in use.");
                     DropConns(d.Id);
@@ -66,7 +66,7 @@ sealed partial class Session
                     foreach (var opt in ds.Options)
                     {
                         var k = opt.OptionKind.ToString();
-                        if (k is "SingleUser" or "MultiUser" or "RestrictedUser") lock (srv.Lock) d.Access = k switch { "SingleUser" => "SINGLE_USER", "MultiUser" => "MULTI_USER", _ => "RESTRICTED_USER" };
+                        if (k is "SingleUser" or "MultiUser") lock (srv.Lock) d.Access = k == "SingleUser" ? "SINGLE_USER" : "MULTI_USER";
                         else throw new SqlErr(40000, $"ALTER DATABASE option {k} is not supported by this stand-in.");
                     }
                     srv.Save();
@@ -76,10 +76,9 @@ sealed partial class Session
                 {
                     NeedSysadmin();
                     if (cl.Source is not PasswordCreateLoginSource ps) throw new SqlErr(40000, "Only CREATE LOGIN ... WITH PASSWORD is supported by this stand-in.");
-                    var pw = ps.Password is StringLiteral sl ? sl.Value : TType.ToText(Eval(ps.Password, f, out _));
-                    var l = new LoginInfo { Name = cl.Name.Value, Password = pw, Sid = Convert.ToHexString(Guid.NewGuid().ToByteArray()), Created = DateTime.Now };
-                    foreach (var o in ps.Options)
-                        if (o is IdentifierPrincipalOption ip && o.OptionKind == PrincipalOptionKind.DefaultDatabase) l.DefaultDb = ip.Identifier.Value;
+                    if (ps.Password is not StringLiteral pw || ps.Options.Any(x => x.OptionKind != PrincipalOptionKind.CheckPolicy))
+                        throw new SqlErr(40000, "Only CREATE LOGIN ... WITH PASSWORD = N'...' [, CHECK_POLICY] is supported by this stand-in.");
+                    var l = new LoginInfo { Name = cl.Name.Value, Password = pw.Value, Sid = Convert.ToHexString(Guid.NewGuid().ToByteArray()), Created = DateTime.Now };
                     lock (srv.Lock)
                     {
                         if (srv.Login(l.Name) != null) throw new SqlErr(15025, $"The server principal '{l.Name}' already exists.");
@@ -97,77 +96,15 @@ sealed partial class Session
                     srv.Save();
                     return true;
                 }
-            case AlterLoginEnableDisableStatement ae:
-                {
-                    NeedSysadmin();
-                    var l = srv.Login(ae.Name.Value) ?? throw new SqlErr(15151, $"Cannot alter the login '{ae.Name.Value}', because it does not exist or you do not have permission.");
-                    l.Disabled = !ae.IsEnable; srv.Save(); return true;
-                }
             case CreateUserStatement cu:
-                {
-                    string login = cu.Name.Value;
-                    if (cu.UserLoginOption != null)
-                    {
-                        if (cu.UserLoginOption.UserLoginOptionType == UserLoginOptionType.WithoutLogin) login = null;
-                        else if (cu.UserLoginOption.UserLoginOptionType == UserLoginOptionType.Login) login = cu.UserLoginOption.Identifier.Value;
-                        else throw new SqlErr(40000, "Only CREATE USER ... FOR LOGIN / WITHOUT LOGIN is supported by this stand-in.");
-                    }
-                    CreateUser(cu.Name.Value, login);
-                    return true;
-                }
-            case DropUserStatement du: DropUser(du.Name.Value, du.IsIfExists); return true;
-            case AlterRoleStatement ar:
-                if (ar.Action is AddMemberAlterRoleAction am) AddRoleMember(ar.Name.Value, am.Member.Value);
-                else if (ar.Action is DropMemberAlterRoleAction dm) DropRoleMember(ar.Name.Value, dm.Member.Value);
-                else throw new SqlErr(40000, "This ALTER ROLE is not supported by this stand-in.");
+                if (cu.UserLoginOption?.UserLoginOptionType != UserLoginOptionType.Login) throw new SqlErr(40000, "Only CREATE USER ... FOR LOGIN is supported by this stand-in.");
+                CreateUser(cu.Name.Value, cu.UserLoginOption.Identifier.Value);
                 return true;
-            case GrantStatement or DenyStatement or RevokeStatement:
-                return true; // the stand-in does not check object permissions, so grants have nothing to change
             case CreateTableStatement ct: CreateTable(ct, f); return true;
-            case DropTableStatement dt:
-                foreach (var n in dt.Objects)
-                {
-                    var tr = new Tr(this, f); tr.Prepare(dt);
-                    var schema = Attach(tr.C, tr.ExecDb, tr.DbOf(n));
-                    var exists = Query(tr.C, $"SELECT 1 FROM {Tr.Q(schema)}.sqlite_master WHERE type = 'table' AND name = @n COLLATE NOCASE", new[] { new SqliteParameter("@n", n.BaseIdentifier.Value) }, out _, out _).Count > 0;
-                    if (!exists) { if (dt.IsIfExists) continue; throw new SqlErr(3701, $"Cannot drop the table '{n.BaseIdentifier.Value}', because it does not exist or you do not have permission."); }
-                    Sql(tr.C, $"DROP TABLE {Tr.Q(schema)}.{Tr.Q(n.BaseIdentifier.Value)}; DELETE FROM {Tr.Q(schema)}.__seq WHERE tbl = @n", new[] { new SqliteParameter("@n", n.BaseIdentifier.Value) });
-                }
-                return true;
-            case CreateIndexStatement ci:
-                {
-                    var tr = new Tr(this, f); tr.Prepare(ci, ci.OnName.DatabaseIdentifier == null ? Db : tr.DbOf(ci.OnName));
-                    var tbl = ci.OnName.BaseIdentifier.Value;
-                    Sql(tr.C, $"CREATE {(ci.Unique ? "UNIQUE " : "")}INDEX {Tr.Q(tbl + "_" + ci.Name.Value)} ON {Tr.Q(tbl)} ({string.Join(", ", ci.Columns.Select(c => Tr.Q(c.Column.MultiPartIdentifier.Identifiers.Last().Value) + (c.SortOrder == SortOrder.Descending ? " DESC" : "")))})");
-                    return true;
-                }
-            case AlterTableAddTableElementStatement at:
-                {
-                    if (at.Definition.TableConstraints.Count > 0 || at.Definition.ColumnDefinitions.Count == 0) throw new SqlErr(40000, "ALTER TABLE ADD supports new columns only in this stand-in.");
-                    var tr = new Tr(this, f); tr.Prepare(at, at.SchemaObjectName.DatabaseIdentifier == null ? Db : tr.DbOf(at.SchemaObjectName));
-                    tr.Table(at.SchemaObjectName, null);
-                    foreach (var cd in at.Definition.ColumnDefinitions)
-                    {
-                        var (sql, _, id) = ColumnSql(cd, tr);
-                        if (id) throw new SqlErr(40000, "ALTER TABLE ADD of an IDENTITY column is not supported by this stand-in.");
-                        Sql(tr.C, $"ALTER TABLE {Tr.Q(at.SchemaObjectName.BaseIdentifier.Value)} ADD COLUMN {sql}");
-                    }
-                    return true;
-                }
-            case ProcedureStatementBody pb:
+            case CreateProcedureStatement pb:
                 SaveModule(pb.ProcedureReference.Name.BaseIdentifier.Value, "P", pb); return true;
-            case FunctionStatementBody fb:
+            case CreateFunctionStatement fb:
                 SaveModule(fb.Name.BaseIdentifier.Value, "FN", fb); return true;
-            case DropProcedureStatement or DropFunctionStatement:
-                {
-                    var d = (DropObjectsStatement)st;
-                    foreach (var n in d.Objects)
-                    {
-                        int k = Sql(Conn(Db), "DELETE FROM __modules WHERE name = @n AND kind = @k", new[] { new SqliteParameter("@n", n.BaseIdentifier.Value), new SqliteParameter("@k", st is DropProcedureStatement ? "P" : "FN") });
-                        if (k == 0 && !d.IsIfExists) throw new SqlErr(3701, $"Cannot drop the {(st is DropProcedureStatement ? "procedure" : "function")} '{n.BaseIdentifier.Value}', because it does not exist or you do not have permission.");
-                    }
-                    return true;
-                }
             case BackupDatabaseStatement bd: Backup(bd, f); return true;
         }
         return false;
@@ -176,41 +113,23 @@ sealed partial class Session
     // ---------- users and roles of the current database ----------
     void CreateUser(string user, string login)
     {
-        if (login != null && srv.Login(login) == null) throw new SqlErr(15007, $"'{login}' is not a valid login or you do not have permission.");
+        if (srv.Login(login) == null) throw new SqlErr(15007, $"'{login}' is not a valid login or you do not have permission.");
         var c = Conn(Db);
         if (user.Equals("dbo", StringComparison.OrdinalIgnoreCase) || dbRoles.Contains(user, StringComparer.OrdinalIgnoreCase) || Query(c, "SELECT 1 FROM __users WHERE name = @n", new[] { new SqliteParameter("@n", user) }, out _, out _).Count > 0)
             throw new SqlErr(15023, $"User, group, or role '{user}' already exists in the current database.");
-        if (login != null && (Query(c, "SELECT 1 FROM __users WHERE login = @l", new[] { new SqliteParameter("@l", login) }, out _, out _).Count > 0 || login.Equals("sa", StringComparison.OrdinalIgnoreCase)))
+        if (Query(c, "SELECT 1 FROM __users WHERE login = @l", new[] { new SqliteParameter("@l", login) }, out _, out _).Count > 0 || login.Equals("sa", StringComparison.OrdinalIgnoreCase))
             throw new SqlErr(15063, "The login already has an account under a different user name.");
-        Sql(c, "INSERT INTO __users(name, login, roles, created) VALUES (@n, @l, '', @d)", new[] { new SqliteParameter("@n", user), new SqliteParameter("@l", (object)login ?? DBNull.Value), new SqliteParameter("@d", TType.ToDb(DateTime.Now)) });
-    }
-
-    void DropUser(string user, bool ifExists = false)
-    {
-        if (Sql(Conn(Db), "DELETE FROM __users WHERE name = @n", new[] { new SqliteParameter("@n", user) }) == 0 && !ifExists)
-            throw new SqlErr(15151, $"Cannot drop the user '{user}', because it does not exist or you do not have permission.");
-    }
-
-    List<string> Roles(string user, out SqliteConnection c)
-    {
-        c = Conn(Db);
-        var rows = Query(c, "SELECT roles FROM __users WHERE name = @n", new[] { new SqliteParameter("@n", user ?? "") }, out _, out _);
-        if (rows.Count == 0) throw new SqlErr(15410, $"User or role '{user}' does not exist in this database.");
-        return ((string)rows[0][0] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).ToList();
+        Sql(c, "INSERT INTO __users(name, login, roles, created) VALUES (@n, @l, '', @d)", new[] { new SqliteParameter("@n", user), new SqliteParameter("@l", login), new SqliteParameter("@d", TType.ToDb(DateTime.Now)) });
     }
 
     void AddRoleMember(string role, string user)
     {
         var r = dbRoles.FirstOrDefault(x => x.Equals(role, StringComparison.OrdinalIgnoreCase)) ?? throw new SqlErr(15151, $"Cannot alter the role '{role}', because it does not exist or you do not have permission.");
-        var roles = Roles(user, out var c);
+        var c = Conn(Db);
+        var rows = Query(c, "SELECT roles FROM __users WHERE name = @n", new[] { new SqliteParameter("@n", user ?? "") }, out _, out _);
+        if (rows.Count == 0) throw new SqlErr(15410, $"User or role '{user}' does not exist in this database.");
+        var roles = ((string)rows[0][0] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).ToList();
         if (!roles.Contains(r)) roles.Add(r);
-        Sql(c, "UPDATE __users SET roles = @r WHERE name = @n", new[] { new SqliteParameter("@r", string.Join(",", roles)), new SqliteParameter("@n", user) });
-    }
-
-    void DropRoleMember(string role, string user)
-    {
-        var roles = Roles(user, out var c);
-        roles.RemoveAll(x => x.Equals(role, StringComparison.OrdinalIgnoreCase));
         Sql(c, "UPDATE __users SET roles = @r WHERE name = @n", new[] { new SqliteParameter("@r", string.Join(",", roles)), new SqliteParameter("@n", user) });
     }
 
@@ -237,6 +156,7 @@ sealed partial class Session
         var tr = new Tr(this, f); tr.Prepare(ct, n.DatabaseIdentifier == null ? Db : tr.DbOf(n));
         var name = n.BaseIdentifier.Value;
         if (name.StartsWith('#')) throw new SqlErr(40000, "Temporary tables are not supported by this stand-in.");
+        if (ct.Definition.TableConstraints.Count > 0) throw new SqlErr(40000, "Table constraints are not supported by this stand-in.");
         var parts = new List<string>(); string idCol = null; long seed = 1, inc = 1;
         foreach (var cd in ct.Definition.ColumnDefinitions)
         {
@@ -249,9 +169,6 @@ sealed partial class Session
                 if (cd.IdentityOptions.IdentityIncrement != null) inc = Convert.ToInt64(Eval(cd.IdentityOptions.IdentityIncrement, f, out _));
             }
         }
-        foreach (var c in ct.Definition.TableConstraints)
-            if (c is UniqueConstraintDefinition u)
-                parts.Add((u.IsPrimaryKey ? "PRIMARY KEY (" : "UNIQUE (") + string.Join(", ", u.Columns.Select(x => Tr.Q(x.Column.MultiPartIdentifier.Identifiers.Last().Value))) + ")");
         Sql(tr.C, $"CREATE TABLE {Tr.Q(name)} ({string.Join(", ", parts)})", tr.Args);
         if (idCol != null)
         {
@@ -265,18 +182,14 @@ sealed partial class Session
     void SaveModule(string name, string kind, TSqlStatement st)
     {
         var c = Conn(Db);
-        bool exists = Query(c, "SELECT 1 FROM __modules WHERE name = @n", new[] { new SqliteParameter("@n", name) }, out _, out _).Count > 0;
-        bool create = st is CreateProcedureStatement or CreateFunctionStatement, alter = st is AlterProcedureStatement or AlterFunctionStatement;
-        if (create && exists) throw new SqlErr(2714, $"There is already an object named '{name}' in the database.");
-        if (alter && !exists) throw new SqlErr(208, $"Invalid object name '{name}'.");
-        if (!exists && Query(c, "SELECT 1 FROM sqlite_master WHERE name = @n COLLATE NOCASE", new[] { new SqliteParameter("@n", name) }, out _, out _).Count > 0)
+        if (Query(c, "SELECT 1 FROM __modules WHERE name = @n UNION ALL SELECT 1 FROM sqlite_master WHERE name = @n COLLATE NOCASE", new[] { new SqliteParameter("@n", name) }, out _, out _).Count > 0)
             throw new SqlErr(2714, $"There is already an object named '{name}' in the database.");
-        Sql(c, "INSERT OR REPLACE INTO __modules(name, kind, text, created) VALUES (@n, @k, @t, @d)",
+        Sql(c, "INSERT INTO __modules(name, kind, text, created) VALUES (@n, @k, @t, @d)",
             new[] { new SqliteParameter("@n", name), new SqliteParameter("@k", kind), new SqliteParameter("@t", Text(st)), new SqliteParameter("@d", TType.ToDb(DateTime.Now)) });
     }
 
     // ---------- BACKUP DATABASE ----------
-    sealed class BackupSet { public string Database { get; set; } public DateTime Date { get; set; } public DateTime? Expires { get; set; } public string Name { get; set; } public long Length { get; set; } }
+    sealed class BackupSet { public string Database { get; set; } public DateTime Date { get; set; } public DateTime? Expires { get; set; } public long Length { get; set; } }
     static readonly byte[] Magic = Encoding.ASCII.GetBytes("SSBAK001");
 
     string MapPath(string p)
@@ -304,27 +217,19 @@ sealed partial class Session
     void Backup(BackupDatabaseStatement bd, Frame f)
     {
         if (TranCount > 0) throw new SqlErr(3021, "Cannot perform a backup or restore operation within a transaction.");
-        var dbName = bd.DatabaseName.Identifier?.Value ?? TType.ToText(Eval(bd.DatabaseName.ValueExpression, f, out _));
+        var dbName = bd.DatabaseName.Identifier?.Value;
         var d = srv.Db(dbName) ?? throw new SqlErr(911, $"Database '{dbName}' does not exist. Make sure that the name is entered correctly.");
         if (bd.Devices.Count != 1 || bd.Devices[0].DeviceType != DeviceType.Disk || bd.Devices[0].PhysicalDevice == null)
             throw new SqlErr(40000, "This stand-in backs up to one DISK device only.");
         var device = TType.ToText(Eval(bd.Devices[0].PhysicalDevice, f, out _));
-        bool init = false, skip = false; int retain = 0; string setName = null; DateTime? expireDate = null;
+        bool init = false; int retain = 0;
         foreach (var o in bd.Options)
         {
             switch (o.OptionKind)
             {
                 case BackupOptionKind.Init: init = true; break;
                 case BackupOptionKind.NoInit: init = false; break;
-                case BackupOptionKind.Skip: skip = true; break;
-                case BackupOptionKind.Format: init = skip = true; break;
                 case BackupOptionKind.RetainDays: retain = (int)Convert.ToInt64(Eval(o.Value, f, out _)); break;
-                case BackupOptionKind.ExpireDate: expireDate = DateTime.Parse((string)TType.ConvDate(Eval(o.Value, f, out _), dateFormat), CultureInfo.InvariantCulture); break;
-                case BackupOptionKind.Name: setName = TType.ToText(Eval(o.Value, f, out _)); break;
-                case BackupOptionKind.Description: case BackupOptionKind.Stats: case BackupOptionKind.NoFormat: case BackupOptionKind.NoSkip:
-                case BackupOptionKind.NoRewind: case BackupOptionKind.NoUnload: case BackupOptionKind.Rewind: case BackupOptionKind.Unload:
-                case BackupOptionKind.Compression: case BackupOptionKind.NoCompression: case BackupOptionKind.StopOnError: case BackupOptionKind.ContinueAfterError: case BackupOptionKind.Checksum: case BackupOptionKind.NoChecksum:
-                case BackupOptionKind.MediaName: case BackupOptionKind.MediaDescription: case BackupOptionKind.CopyOnly: break;
                 default: throw new SqlErr(40000, $"BACKUP option {o.OptionKind} is not supported by this stand-in.");
             }
         }
@@ -332,7 +237,7 @@ sealed partial class Session
         var sets = ReadSets(file);
         if (init)
         {
-            var live = sets.Select(s => s.Item1.Expires).Where(e => !skip && e > DateTime.Now).OrderByDescending(e => e).FirstOrDefault();
+            var live = sets.Select(s => s.Item1.Expires).Where(e => e > DateTime.Now).OrderByDescending(e => e).FirstOrDefault();
             if (live != null)
             {
                 o.Message(false, 4030, 16, $"The medium on device '{device}' expires on {live.Value.ToString("MMM dd yyyy hh:mm:ss:ffftt", CultureInfo.InvariantCulture)} and cannot be overwritten.", ServerName);
@@ -348,7 +253,7 @@ sealed partial class Session
         }
         data = File.ReadAllBytes(tmp); File.Delete(tmp);
         var now = DateTime.Now;
-        sets.Add((new BackupSet { Database = d.Name, Date = now, Expires = expireDate ?? (retain > 0 ? now.AddDays(retain) : null), Name = setName, Length = data.Length }, data));
+        sets.Add((new BackupSet { Database = d.Name, Date = now, Expires = retain > 0 ? now.AddDays(retain) : null, Length = data.Length }, data));
         Directory.CreateDirectory(Path.GetDirectoryName(file));
         using (var w = new BinaryWriter(File.Create(file)))
         {

@@ -8,26 +8,13 @@ namespace SqlServerStandIn;
 sealed partial class Session
 {
     public int DbId(string name) => srv.Db(name)?.Id ?? throw new SqlErr(911, $"Database '{name}' does not exist. Make sure that the name is entered correctly.");
-    public string DbName => srv.Db(Db)?.Name;
 
     void Select(SelectStatement sel, Frame f)
     {
         if (sel.Into != null) throw new SqlErr(40000, "SELECT INTO is not supported by this stand-in.");
         var tr = new Tr(this, f); tr.Prepare(sel);
-        var assign = new List<string>();
-        var sql = tr.Query(sel.QueryExpression, out var cols, assign);
+        var sql = tr.Query(sel.QueryExpression, out var cols);
         var rows = Query(tr.C, sql, tr.Args, out var decl, out _);
-        if (assign.Count > 0)
-        {
-            if (rows.Count > 0)
-                for (int i = 0; i < assign.Count; i++)
-                {
-                    if (!f.Vars.TryGetValue(assign[i], out var v)) throw new SqlErr(137, $"Must declare the scalar variable \"{assign[i]}\".");
-                    v.V = Coerce(rows[^1][i], v.T);
-                }
-            rowCount = rows.Count;
-            return;
-        }
         for (int i = 0; i < cols.Count; i++)
         {
             var t = cols[i].T ?? TType.Parse(decl[i]) ?? TType.Infer(rows.Select(r => r[i]));
@@ -62,7 +49,6 @@ sealed partial class Session
         string src;
         switch (spec.InsertSource)
         {
-            case ValuesInsertSource vs when vs.IsDefaultValues: src = "DEFAULT VALUES"; names.Clear(); break;
             case ValuesInsertSource vs:
                 src = "VALUES " + string.Join(", ", vs.RowValues.Select(rv =>
                 {
@@ -82,8 +68,6 @@ sealed partial class Session
         }
         var colList = names.Count > 0 ? " (" + string.Join(", ", names.Select(Tr.Q)) + ") " : " ";
         int n = Sql(tr.C, $"INSERT INTO {tbl.Sql}{colList}{src}", tr.Args);
-        if (idCol != null && n > 0)
-            identity = Query(tr.C, $"SELECT {Tr.Q(idCol)} FROM {Tr.Q(schema)}.{Tr.Q(tbl.Name)} WHERE rowid = last_insert_rowid()", null, out _, out _).FirstOrDefault()?[0] as long?;
         StmtDone(0xC3, n);
     }
 
@@ -95,12 +79,11 @@ sealed partial class Session
         var sets = new List<string>();
         foreach (var sc in spec.SetClauses)
         {
-            if (sc is not AssignmentSetClause a || a.Column == null) throw new SqlErr(40000, "Only column = value is supported in UPDATE by this stand-in.");
+            if (sc is not AssignmentSetClause a || a.Column == null || a.Variable != null) throw new SqlErr(40000, "Only column = value is supported in UPDATE by this stand-in.");
             var col = a.Column.MultiPartIdentifier.Identifiers.Last().Value;
             var c = tbl.Cols.FirstOrDefault(x => x.Name.Equals(col, StringComparison.OrdinalIgnoreCase)) ?? throw new SqlErr(207, $"Invalid column name '{col}'.");
+            if (a.AssignmentKind != AssignmentKind.Equals) throw new SqlErr(40000, "Only = is supported in UPDATE by this stand-in.");
             var v = TrInScope(tr, tbl, () => tr.X(a.NewValue, out _));
-            if (a.AssignmentKind == AssignmentKind.AddEquals) v = $"t_plus({Tr.Q(c.Name)}, {v})";
-            else if (a.AssignmentKind != AssignmentKind.Equals) throw new SqlErr(40000, "Only = and += are supported in UPDATE by this stand-in.");
             sets.Add($"{Tr.Q(c.Name)} = {tr.Conv(v, c.T)}");
         }
         var where = spec.WhereClause == null ? "" : " WHERE " + TrInScope(tr, tbl, () => tr.P(spec.WhereClause.SearchCondition));
@@ -127,42 +110,28 @@ sealed partial class Session
         return rows.Count == 0 ? null : Parse((string)rows[0][0]).Batches[0].Statements[0];
     }
 
+    // EXECUTE in text: the system procedures the installer sends (sp_adduser, sp_addrolemember).
     void ExecStmt(ExecuteStatement ex, Frame f)
     {
         var spec = ex.ExecuteSpecification;
-        if (spec.ExecutableEntity is not ExecutableProcedureReference pr || pr.ProcedureReference?.ProcedureReference == null)
-        {
-            if (spec.ExecutableEntity is ExecutableStringList sl)
-            {
-                RunText(string.Concat(sl.Strings.Select(s => TType.ToText(Eval(s, f, out _)))), new Frame());
-                return;
-            }
+        if (spec.ExecutableEntity is not ExecutableProcedureReference pr || pr.ProcedureReference?.ProcedureReference == null || spec.Variable != null
+            || pr.ProcedureReference.ProcedureReference.Name.DatabaseIdentifier != null || pr.Parameters.Any(p => p.Variable != null))
             throw new SqlErr(40000, "This form of EXECUTE is not supported by this stand-in.");
-        }
-        var name = pr.ProcedureReference.ProcedureReference.Name;
-        var args = pr.Parameters.Select(p =>
+        var name = pr.ProcedureReference.ProcedureReference.Name.BaseIdentifier.Value;
+        var args = pr.Parameters.Select(p => TType.ToText(Eval(p.ParameterValue, f, out _))).ToList();
+        string Arg(int i) => i < args.Count ? args[i] : null;
+        switch (name.ToLowerInvariant())
         {
-            object v = p.ParameterValue switch
-            {
-                ColumnReferenceExpression c when c.MultiPartIdentifier?.Count == 1 => c.MultiPartIdentifier.Identifiers[0].Value,
-                IdentifierLiteral il => il.Value, DefaultLiteral d => d, _ => Eval(p.ParameterValue, f, out _)
-            };
-            return (p.Variable?.Name ?? "", (TType)null, v);
-        }).ToList();
-        int saved = Db;
-        if (name.DatabaseIdentifier != null) Db = DbId(name.DatabaseIdentifier.Value);
-        bool wasProc = inProc; var wasName = curProc;
-        try
-        {
-            bool sys = name.BaseIdentifier.Value.StartsWith("sp_", StringComparison.OrdinalIgnoreCase) && Module(name.BaseIdentifier.Value, "P") == null;
-            if (!sys) { inProc = true; curProc = name.BaseIdentifier.Value; }
-            int status = CallProc(name.BaseIdentifier.Value, args, f);
-            if (pr.ProcedureReference != null && spec.Variable != null && f.Vars.TryGetValue(spec.Variable.Name, out var rv)) rv.V = (long)status;
-            if (!sys) { o.ReturnStatus(status); o.Done(0xFE, TdsOut.More, 0, 0); }
+            case "sp_adduser":
+                CreateUser(Arg(1) ?? Arg(0), Arg(0));
+                if (Arg(2) != null) AddRoleMember(Arg(2), Arg(1) ?? Arg(0));
+                break;
+            case "sp_addrolemember": AddRoleMember(Arg(0), Arg(1)); break;
+            default: throw new SqlErr(40000, $"EXECUTE of '{name}' is not supported by this stand-in.");
         }
-        finally { inProc = wasProc; curProc = wasName; if (name.DatabaseIdentifier != null) Db = saved; }
     }
 
+    // RPC: sp_executesql and the stored procedures of the current database.
     public int CallProc(string name, List<(string name, TType t, object v)> args, Frame caller)
     {
         name = name.Split('.').Last().Trim('[', ']');
@@ -176,17 +145,6 @@ sealed partial class Session
                     RunText(stmt, f);
                     return 0;
                 }
-            case "sp_adduser": case "sp_grantdbaccess":
-                {
-                    var login = Arg(args, 0, "@loginame"); var user = Arg(args, 1, "@name_in_db") ?? login;
-                    CreateUser(user, login);
-                    var role = name.Equals("sp_adduser", StringComparison.OrdinalIgnoreCase) ? Arg(args, 2, "@grpname") : null;
-                    if (role != null) AddRoleMember(role, user);
-                    return 0;
-                }
-            case "sp_addrolemember": AddRoleMember(Arg(args, 0, "@rolename"), Arg(args, 1, "@membername")); return 0;
-            case "sp_droprolemember": DropRoleMember(Arg(args, 0, "@rolename"), Arg(args, 1, "@membername")); return 0;
-            case "sp_dropuser": case "sp_revokedbaccess": DropUser(Arg(args, 0, "@name_in_db")); return 0;
         }
         if (name.StartsWith('#')) throw new SqlErr(2812, $"Could not find stored procedure '{name}'.");
         var def = Module(name, "P") as ProcedureStatementBody ?? throw new SqlErr(2812, $"Could not find stored procedure '{name}'.");
@@ -201,13 +159,6 @@ sealed partial class Session
         return frame.Returned && frame.Ret != null ? (int)Convert.ToInt64(frame.Ret) : 0;
     }
 
-    static string Arg(List<(string name, TType t, object v)> args, int i, string name)
-    {
-        var named = args.FirstOrDefault(a => a.name.Equals(name, StringComparison.OrdinalIgnoreCase));
-        if (named.name != null) return TType.ToText(named.v);
-        return i < args.Count && args[i].name == "" ? TType.ToText(args[i].v) : null;
-    }
-
     Frame Bind(string name, IList<ProcedureParameter> ps, List<(string name, TType t, object v)> args)
     {
         var frame = new Frame();
@@ -220,7 +171,7 @@ sealed partial class Session
             var a = args.FirstOrDefault(x => x.name.Equals(pn, StringComparison.OrdinalIgnoreCase));
             if (a.name == null && i < args.Count && args[i].name == "") a = args[i];
             object v;
-            if (a.name != null && a.v is not DefaultLiteral) v = Coerce(a.v, t);
+            if (a.name != null) v = Coerce(a.v, t);
             else if (p.Value != null) v = Coerce(Eval(p.Value, frame, out _), t);
             else throw new SqlErr(201, $"Procedure or function '{name}' expects parameter '{pn}', which was not supplied.");
             frame.Vars[pn] = new Var(t, v);
@@ -240,66 +191,5 @@ sealed partial class Session
     }
 
     // ---------- session functions ----------
-    public object Global(string name, out TType t)
-    {
-        t = TType.Int;
-        switch (name.ToUpperInvariant())
-        {
-            case "@@IDENTITY": t = TType.BigInt; return identity;
-            case "@@ROWCOUNT": return rowCount;
-            case "@@SPID": t = TType.SmallInt; return (long)Spid;
-            case "@@TRANCOUNT": return (long)TranCount;
-            case "@@ERROR": return 0L;
-            case "@@VERSION": t = TType.NVarMax; return "Microsoft SQL Server 2022 (RTM) - 16.0.1000.6 (X64) stand-in on SQLite";
-            case "@@SERVERNAME": t = TType.NVar128; return Environment.MachineName;
-            case "@@SERVICENAME": t = TType.NVar128; return "MSSQLSERVER";
-        }
-        throw new SqlErr(137, $"Must declare the scalar variable \"{name}\".");
-    }
-
-    public string UserName()
-    {
-        if (Login.Sysadmin) return "dbo";
-        var rows = Query(Conn(Db), "SELECT name FROM __users WHERE login = @l", new[] { new SqliteParameter("@l", Login.Name) }, out _, out _);
-        return rows.Count > 0 ? (string)rows[0][0] : "guest";
-    }
-
-    public long? IsSrvRoleMember(string role, string login)
-    {
-        var l = login == null ? Login : srv.Login(login);
-        if (l == null) return null;
-        return role?.ToLowerInvariant() switch { "sysadmin" => l.Sysadmin ? 1 : 0, "public" => 1, null => null, _ => l.Sysadmin ? 1 : 0 };
-    }
-
-    public long IsMember(string role)
-    {
-        if (Login.Sysadmin || role.Equals("public", StringComparison.OrdinalIgnoreCase)) return 1;
-        var rows = Query(Conn(Db), "SELECT roles FROM __users WHERE login = @l", new[] { new SqliteParameter("@l", Login.Name) }, out _, out _);
-        return rows.Any(r => ((string)r[0] ?? "").Split(',').Contains(role, StringComparer.OrdinalIgnoreCase)) ? 1 : 0;
-    }
-
-    public static long Hash(string s)
-    {
-        uint h = 2166136261; foreach (var ch in s.ToLowerInvariant()) h = (h ^ ch) * 16777619;
-        return h & 0x3FFFFFFF | 0x1000;
-    }
-
-    public long? ObjectId(string name)
-    {
-        if (name == null) return null;
-        var parts = name.Split('.').Select(p => p.Trim('[', ']')).ToArray();
-        int db = parts.Length >= 3 ? srv.Db(parts[^3])?.Id ?? -1 : Db;
-        if (db < 0) return null;
-        var c = Conn(db);
-        var rows = Query(c, "SELECT 1 FROM sqlite_master WHERE type IN ('table','view') AND name = @n COLLATE NOCASE AND name NOT LIKE '\\_\\_%' ESCAPE '\\' UNION ALL SELECT 1 FROM __modules WHERE name = @n",
-            new[] { new SqliteParameter("@n", parts[^1]) }, out _, out _);
-        return rows.Count > 0 ? Hash(parts[^1]) : null;
-    }
-
-    public object ServerProperty(string p) => p?.ToLowerInvariant() switch
-    {
-        "productversion" => "16.0.1000.6", "productlevel" => "RTM", "edition" => "Developer Edition (64-bit)", "engineedition" => "3",
-        "machinename" or "servername" => Environment.MachineName, "instancename" => null, "collation" => "Cyrillic_General_CI_AS",
-        "isintegratedsecurityonly" => "0", _ => null
-    };
+    public long? IsSrvRoleMember(string role) => "sysadmin".Equals(role, StringComparison.OrdinalIgnoreCase) ? (Login.Sysadmin ? 1 : 0) : null;
 }

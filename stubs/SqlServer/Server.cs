@@ -11,8 +11,7 @@ sealed class DbInfo { public string Name { get; set; } public int Id { get; set;
 sealed class LoginInfo
 {
     public string Name { get; set; } public string Password { get; set; } public string Sid { get; set; }
-    public bool Sysadmin { get; set; } public bool Disabled { get; set; } public DateTime Created { get; set; }
-    public string DefaultDb { get; set; } = "master";
+    public bool Sysadmin { get; set; } public DateTime Created { get; set; }
 }
 sealed class CatalogData { public int NextDbId { get; set; } = 5; public List<DbInfo> Dbs { get; set; } = new(); public List<LoginInfo> Logins { get; set; } = new(); }
 
@@ -147,7 +146,7 @@ sealed class Conn
         uint clientVer = BitConverter.ToUInt32(d, 4);
         int packet = BitConverter.ToInt32(d, 8);
         bool integrated = (d[25] & 0x80) != 0;
-        string host = Str(36), user = Str(40), app = Str(48), db = Str(68);
+        string user = Str(40), db = Str(68);
         int pib = d[44] | d[45] << 8, pcch = d[46] | d[47] << 8;
         var pw = new byte[pcch * 2];
         for (int i = 0; i < pw.Length; i++) { int b = d[pib + i] ^ 0xA5; pw[i] = (byte)((b & 0x0F) << 4 | b >> 4); }
@@ -161,15 +160,15 @@ sealed class Conn
         if (integrated || user.Length == 0)
             return Fail(18452, "Login failed. The login is from an untrusted domain and cannot be used with Integrated authentication.");
         var login = srv.Login(user);
-        if (login == null || login.Password != pass || login.Disabled)
+        if (login == null || login.Password != pass)
             return Fail(18456, $"Login failed for user '{user}'.");
-        if (db.Length == 0) db = login.DefaultDb;
+        if (db.Length == 0) db = "master";
         var dbi = srv.Db(db);
         if (dbi == null)
             return Fail(4060, $"Cannot open database \"{db}\" requested by the login. The login failed.");
 
         if (packet >= 512 && packet <= 32767) o.PacketSize = packet;
-        s = new Session(srv, o, login, dbi.Id, host, app);
+        s = new Session(srv, o, login, dbi.Id);
         o.Spid = (ushort)s.Spid;
         uint ver = clientVer >= 0x74000004u ? 0x74000004u : clientVer >= 0x730B0003u ? 0x730B0003u : clientVer >= 0x730A0003u ? 0x730A0003u : 0x72090002u;
         o.EnvStr(1, dbi.Name, "master");

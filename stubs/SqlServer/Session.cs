@@ -16,26 +16,22 @@ sealed class Frame
 sealed partial class Session
 {
     readonly Server srv; readonly TdsOut o;
-    public readonly int Spid; public readonly LoginInfo Login; public readonly string Host, App; public readonly DateTime LoginTime = DateTime.Now;
+    public readonly int Spid; public readonly LoginInfo Login;
     public int Db; readonly int loginDb;
-    public DateTime LastBatch = DateTime.Now;
     readonly Dictionary<int, SqliteConnection> conns = new();
     readonly Dictionary<SqliteConnection, HashSet<int>> attached = new();
     readonly HashSet<int> begun = new();
     public int TranCount; long tranId;
     bool noCount; string dateFormat = "mdy";
-    long? identity; long rowCount;
     bool inProc;
     string ServerName => Environment.MachineName;
     byte DoneTok => inProc ? (byte)0xFF : (byte)0xFD;
 
-    public Session(Server srv, TdsOut o, LoginInfo login, int db, string host, string app)
+    public Session(Server srv, TdsOut o, LoginInfo login, int db)
     {
-        this.srv = srv; this.o = o; Login = login; Db = loginDb = db; Host = host; App = app;
+        this.srv = srv; this.o = o; Login = login; Db = loginDb = db;
         Spid = srv.NewSpid(this);
     }
-
-    public bool Sysadmin => Login.Sysadmin;
 
     public void Close()
     {
@@ -49,7 +45,7 @@ sealed partial class Session
     public void Reset()
     {
         if (TranCount > 0) EndTran(false, silent: true);
-        Db = loginDb; noCount = false; dateFormat = "mdy"; identity = null;
+        Db = loginDb; noCount = false; dateFormat = "mdy";
     }
 
     // ---------- SQLite connections, one a database, each joined to the session's transaction ----------
@@ -153,9 +149,8 @@ sealed partial class Session
             switch (req)
             {
                 case 5: BeginTran(); break;
-                case 7: EndTran(true); if (!r.End && r.BVarChar() != null && !r.End && (r.U8() & 1) != 0) BeginTran(); break;
+                case 7: EndTran(true); break;
                 case 8: if (TranCount > 0) EndTran(false); break;
-                case 9: break;
                 default: throw new SqlErr(8016, $"Transaction manager request {req} is not supported by this stand-in.");
             }
             o.Done(0xFD, 0, 0, 0);
@@ -167,7 +162,7 @@ sealed partial class Session
     void Err(SqlErr e) => o.Message(false, e.Number, e.Class, e.Message, ServerName, inProc ? curProc : "");
     string curProc = "";
     public void Info(string msg, int number = 0) => o.Message(true, number, 0, msg, ServerName);
-    void StmtDone(int curCmd, long count) { rowCount = count; o.Done(DoneTok, TdsOut.More | (noCount ? 0 : TdsOut.Count), curCmd, count); }
+    void StmtDone(int curCmd, long count) { o.Done(DoneTok, TdsOut.More | (noCount ? 0 : TdsOut.Count), curCmd, count); }
 
     void SendResult(List<Col> cols, List<object[]> rows)
     {
@@ -187,7 +182,7 @@ sealed partial class Session
     // ---------- requests ----------
     public void Batch(string sql)
     {
-        LastBatch = DateTime.Now; inProc = false;
+        inProc = false;
         int status = 0;
         try { RunText(sql, new Frame()); }
         catch (Exception e) { Err(Wrap(e)); status = TdsOut.Error; }
@@ -196,7 +191,6 @@ sealed partial class Session
 
     public void Rpc(Rd r)
     {
-        LastBatch = DateTime.Now;
         while (!r.End)
         {
             string name; int n = r.U16();
@@ -262,58 +256,19 @@ sealed partial class Session
                     var branch = Truth(ifs.Predicate, f) ? ifs.ThenStatement : ifs.ElseStatement;
                     return branch != null && Exec(branch, f);
                 }
-            case WhileStatement ws:
-                for (int guard = 0; Truth(ws.Predicate, f); guard++)
-                {
-                    if (guard > 100000) throw new SqlErr(40000, "WHILE loop ran too long.");
-                    if (ws.Statement is BreakStatement) break;
-                    if (Exec(ws.Statement, f)) return true;
-                }
-                return false;
-            case DeclareVariableStatement dv:
-                foreach (var d in dv.Declarations)
-                {
-                    var t = TType.From(d.DataType);
-                    f.Vars[d.VariableName.Value] = new Var(t, d.Value == null ? null : Coerce(Eval(d.Value, f, out _), t));
-                }
-                return false;
-            case SetVariableStatement sv:
-                {
-                    if (!f.Vars.TryGetValue(sv.Variable.Name, out var v)) throw new SqlErr(137, $"Must declare the scalar variable \"{sv.Variable.Name}\".");
-                    var val = Eval(sv.Expression, f, out _);
-                    if (sv.AssignmentKind == AssignmentKind.AddEquals) val = Funcs2.Plus(v.V, val);
-                    else if (sv.AssignmentKind != AssignmentKind.Equals) throw new SqlErr(40000, "Only = and += assignments are supported.");
-                    v.V = Coerce(val, v.T);
-                    return false;
-                }
             case ReturnStatement rs:
                 f.Ret = rs.Expression == null ? 0L : Eval(rs.Expression, f, out _);
                 f.Returned = true;
                 return true;
-            case PrintStatement ps:
-                Info(TType.ToText(Eval(ps.Expression, f, out _)) ?? "");
-                return false;
-            case RaiseErrorStatement re:
-                {
-                    var msg = TType.ToText(Eval(re.FirstParameter, f, out _));
-                    int sev = (int)Convert.ToInt64(Eval(re.SecondParameter, f, out _));
-                    if (sev <= 10) { Info(msg, 50000); return false; }
-                    throw new SqlErr(50000, msg, (byte)Math.Min(sev, 18));
-                }
-            case ThrowStatement th when th.ErrorNumber != null:
-                throw new SqlErr((int)Convert.ToInt64(Eval(th.ErrorNumber, f, out _)), TType.ToText(Eval(th.Message, f, out _)));
             case SelectStatement sel: Select(sel, f); return false;
             case InsertStatement ins: Insert(ins, f); return false;
             case UpdateStatement up: Update(up, f); return false;
             case DeleteStatement del: Delete(del, f); return false;
             case BeginTransactionStatement: BeginTran(); return false;
             case CommitTransactionStatement: EndTran(true); return false;
-            case RollbackTransactionStatement rb:
-                if (rb.Name != null && TranCount > 0 && rb.Name.Value != null && !rb.Name.Value.StartsWith("@")) { }
-                EndTran(false); return false;
-            case SaveTransactionStatement: return false;
-            case PredicateSetStatement pss:
-                if (pss.Options.HasFlag(SetOptions.NoCount)) noCount = pss.IsOn;
+            case RollbackTransactionStatement: EndTran(false); return false;
+            case PredicateSetStatement pss when pss.Options == SetOptions.NoCount:
+                noCount = pss.IsOn;
                 return false;
             case SetCommandStatement sc:
                 foreach (var c in sc.Commands)
@@ -324,11 +279,9 @@ sealed partial class Session
                         if (fmt is not ("dmy" or "mdy" or "ymd" or "ydm" or "myd" or "dym")) throw new SqlErr(2741, "SET DATEFORMAT date order not supported.");
                         dateFormat = fmt;
                     }
-                    else if (c is GeneralSetCommand g2 && g2.CommandType is GeneralSetCommandType.Language or GeneralSetCommandType.DeadlockPriority or GeneralSetCommandType.LockTimeout) { }
                     else throw new SqlErr(40000, "SET option not supported by this stand-in: " + Text(c));
                 }
                 return false;
-            case SetTransactionIsolationLevelStatement: return false;
             case ExecuteStatement ex: ExecStmt(ex, f); return false;
             case UseStatement us: Use(us.DatabaseName.Value); return false;
         }
@@ -357,7 +310,6 @@ sealed partial class Session
             case K.Int: case K.BigInt: case K.SmallInt: case K.TinyInt:
                 if (v is string str) return long.TryParse(str.Trim(), out var l) ? l : throw new SqlErr(245, $"Conversion failed when converting the varchar value '{str}' to data type int.");
                 return Convert.ToInt64(v);
-            case K.Float: case K.Decimal: return v is byte[] ? v : Convert.ToDouble(v, System.Globalization.CultureInfo.InvariantCulture);
             case K.NVarChar: case K.VarChar:
                 {
                     var s2 = TType.ToText(v);
@@ -390,16 +342,5 @@ sealed partial class Session
         tr.Prepare(b);
         var rows = Query(tr.C, "SELECT CASE WHEN " + tr.P(b) + " THEN 1 ELSE 0 END", tr.Args, out _, out _);
         return rows.Count > 0 && rows[0][0] is long l && l == 1;
-    }
-}
-
-static class Funcs2
-{
-    public static object Plus(object a, object b)
-    {
-        if (a == null || b == null) return null;
-        if (a is string || b is string) return TType.ToText(a) + TType.ToText(b);
-        if (a is long x && b is long y) return x + y;
-        return Convert.ToDouble(a) + Convert.ToDouble(b);
     }
 }

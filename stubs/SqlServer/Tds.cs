@@ -2,7 +2,6 @@
 // TDS 7.x wire format: packets, the tokens the server sends and the typed values of RPC parameters.
 using System.Buffers.Binary;
 using System.Globalization;
-using System.Numerics;
 using System.Text;
 
 namespace SqlServerStandIn;
@@ -53,72 +52,31 @@ sealed class Rd
     public (TType, object) TypedValue()
     {
         byte tt = U8();
-        switch (tt)
-        {
-            case 0x1F: return (TType.Int, null);
-            case 0x30: return (new TType(K.TinyInt), (long)U8());
-            case 0x32: return (TType.Bit, (long)U8());
-            case 0x34: return (TType.SmallInt, (long)(short)U16());
-            case 0x38: return (TType.Int, (long)I32());
-            case 0x7F: return (TType.BigInt, I64());
-            case 0x3E: return (TType.Float, BitConverter.Int64BitsToDouble(I64()));
-            case 0x3B: return (TType.Float, (double)BitConverter.Int32BitsToSingle(I32()));
-            case 0x3D: return (TType.DateTime, DateTm(Bytes(8)));
-            case 0x3C: { long hi = (uint)I32(), lo = (uint)I32(); return (TType.Parse("money"), ((hi << 32) | lo) / 10000m); }
-        }
-        if (tt is 0x26 or 0x68 or 0x6D or 0x6E or 0x6F or 0x24)
+        if (tt is 0x26 or 0x68 or 0x6F or 0x24)
         {
             U8(); int n = U8();
-            TType t = tt switch { 0x26 => TType.BigInt, 0x68 => TType.Bit, 0x6D => TType.Float, 0x6E => TType.Parse("money"), 0x6F => TType.DateTime, _ => TType.Guid };
+            TType t = tt switch { 0x26 => TType.BigInt, 0x68 => TType.Bit, 0x6F => TType.DateTime, _ => TType.Guid };
             if (n == 0) return (t, null);
             var b = Bytes(n);
             object v = tt switch
             {
                 0x26 => n switch { 1 => (long)b[0], 2 => (long)BitConverter.ToInt16(b), 4 => (long)BitConverter.ToInt32(b), _ => BitConverter.ToInt64(b) },
                 0x68 => (long)(b[0] != 0 ? 1 : 0),
-                0x6D => n == 4 ? BitConverter.ToSingle(b) : BitConverter.ToDouble(b),
-                0x6E => n == 4 ? BitConverter.ToInt32(b) / 10000m : (((long)BitConverter.ToInt32(b, 0) << 32) | BitConverter.ToUInt32(b, 4)) / 10000m,
                 0x6F => DateTm(b),
                 _ => new Guid(b)
             };
             if (tt == 0x26) t = n <= 4 ? TType.Int : TType.BigInt;
             return (t, v);
         }
-        if (tt is 0x6A or 0x6C)
+        if (tt is 0xA5 or 0xA7 or 0xE7)
         {
-            U8(); byte prec = U8(), scale = U8(); int n = U8();
-            var t = new TType(K.Decimal) { Prec = prec, Scale = scale };
-            if (n == 0) return (t, null);
-            bool pos = U8() == 1; var mag = new BigInteger(Bytes(n - 1), isUnsigned: true);
-            decimal d = (decimal)mag / (decimal)Math.Pow(10, scale);
-            return (t, pos ? d : -d);
-        }
-        if (tt is 0x28 or 0x29 or 0x2A or 0x2B)
-        {
-            byte scale = tt == 0x28 ? (byte)0 : U8(); int n = U8();
-            if (n == 0) return (TType.DateTime, null);
-            var b = Bytes(n); int tl = tt == 0x28 ? 0 : scale <= 2 ? 3 : scale <= 4 ? 4 : 5;
-            long ticks = 0; for (int i = tl - 1; i >= 0; i--) ticks = ticks << 8 | b[i];
-            for (int i = scale; i < 7; i++) ticks *= 10;
-            int days = tt == 0x29 ? 0 : b[tl] | b[tl + 1] << 8 | b[tl + 2] << 16;
-            return (TType.DateTime, new DateTime(1, 1, 1).AddDays(days).AddTicks(ticks));
-        }
-        if (tt is 0xA5 or 0xAD or 0xA7 or 0xAF or 0xE7 or 0xEF)
-        {
-            int max = U16(); byte[] coll = tt is 0xA5 or 0xAD ? null : Bytes(5);
+            int max = U16(); byte[] coll = tt == 0xA5 ? null : Bytes(5);
             byte[] b;
             if (max == 0xFFFF) b = Plp();
             else { int n = U16(); b = n == 0xFFFF ? null : Bytes(n); }
-            if (tt is 0xA5 or 0xAD) return (new TType(K.VarBinary, max == 0xFFFF ? -1 : max), b);
-            if (tt is 0xE7 or 0xEF) return (new TType(K.NVarChar, max == 0xFFFF ? -1 : max / 2), b == null ? null : Encoding.Unicode.GetString(b));
+            if (tt == 0xA5) return (new TType(K.VarBinary, max == 0xFFFF ? -1 : max), b);
+            if (tt == 0xE7) return (new TType(K.NVarChar, max == 0xFFFF ? -1 : max / 2), b == null ? null : Encoding.Unicode.GetString(b));
             return (new TType(K.VarChar, max == 0xFFFF ? -1 : max), b == null ? null : Coll.For(coll).GetString(b));
-        }
-        if (tt is 0x23 or 0x63 or 0x22)
-        {
-            I32(); byte[] coll = tt == 0x22 ? null : Bytes(5);
-            int n = I32(); byte[] b = n == -1 ? null : Bytes(n);
-            if (tt == 0x22) return (TType.VarBinMax, b);
-            return (tt == 0x63 ? TType.NVarMax : new TType(K.VarChar, -1), b == null ? null : tt == 0x63 ? Encoding.Unicode.GetString(b) : Coll.For(coll).GetString(b));
         }
         throw new SqlErr(8016, $"The incoming tabular data stream (TDS) remote procedure call (RPC) protocol stream is incorrect. Parameter type 0x{tt:X2} is not supported by this server.");
     }
@@ -126,7 +84,6 @@ sealed class Rd
     static DateTime DateTm(byte[] b)
     {
         int days = BitConverter.ToInt32(b, 0); uint t300 = BitConverter.ToUInt32(b, 4);
-        if (b.Length == 4) return new DateTime(1900, 1, 1).AddDays(BitConverter.ToUInt16(b, 0)).AddMinutes(BitConverter.ToUInt16(b, 2));
         return new DateTime(1900, 1, 1).AddDays(days).AddMilliseconds(Math.Round(t300 * 10 / 3.0));
     }
 }
@@ -216,10 +173,8 @@ sealed class TdsOut
             case K.SmallInt: B(0x26); B(2); break;
             case K.TinyInt: B(0x26); B(1); break;
             case K.Bit: B(0x68); B(1); break;
-            case K.Float: B(0x6D); B(8); break;
             case K.DateTime: B(0x6F); B(8); break;
             case K.Guid: B(0x24); B(16); break;
-            case K.Decimal: B(0x6A); B(17); B(t.Prec); B(t.Scale); break;
             case K.NVarChar: B(0xE7); U16(t.IsMax || t.Len > 4000 ? 0xFFFF : Math.Max(1, t.Len) * 2); Raw(Coll.Server); break;
             case K.VarChar: B(0xA7); U16(t.IsMax || t.Len > 8000 ? 0xFFFF : Math.Max(1, t.Len)); Raw(Coll.Server); break;
             case K.VarBinary: B(0xA5); U16(t.IsMax || t.Len > 8000 ? 0xFFFF : Math.Max(1, t.Len)); break;
@@ -246,7 +201,6 @@ sealed class TdsOut
                     return;
                 }
             case K.Bit: if (v == null) B(0); else { B(1); B((byte)(ToLong(v) != 0 ? 1 : 0)); } return;
-            case K.Float: if (v == null) B(0); else { B(8); I64(BitConverter.DoubleToInt64Bits(Convert.ToDouble(v, CultureInfo.InvariantCulture))); } return;
             case K.DateTime:
                 {
                     if (v == null) { B(0); return; }
@@ -259,14 +213,6 @@ sealed class TdsOut
             case K.Guid:
                 if (v == null) { B(0); return; }
                 B(16); Raw(new Guid((string)TType.ConvGuid(v)).ToByteArray()); return;
-            case K.Decimal:
-                {
-                    if (v == null) { B(0); return; }
-                    decimal d = Convert.ToDecimal(v is string s ? decimal.Parse(s, CultureInfo.InvariantCulture) : v, CultureInfo.InvariantCulture);
-                    var mag = new BigInteger(Math.Round(Math.Abs(d) * (decimal)Math.Pow(10, t.Scale)));
-                    var bytes = new byte[16]; mag.TryWriteBytes(bytes, out _, isUnsigned: true);
-                    B(17); B((byte)(d < 0 ? 0 : 1)); Raw(bytes); return;
-                }
         }
         byte[] data = v == null ? null : t.Kind switch
         {
@@ -291,7 +237,7 @@ sealed class TdsOut
 
     static long ToLong(object v) => v switch
     {
-        long l => l, double d => (long)d, bool b => b ? 1 : 0, string s => long.Parse(s.Trim(), CultureInfo.InvariantCulture),
+        long l => l, bool b => b ? 1 : 0, string s => long.Parse(s.Trim(), CultureInfo.InvariantCulture),
         _ => Convert.ToInt64(v, CultureInfo.InvariantCulture)
     };
 }

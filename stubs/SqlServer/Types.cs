@@ -6,14 +6,14 @@ using Microsoft.SqlServer.TransactSql.ScriptDom;
 
 namespace SqlServerStandIn;
 
-enum K { Int, BigInt, SmallInt, TinyInt, Bit, NVarChar, VarChar, DateTime, VarBinary, Guid, Float, Decimal }
+enum K { Int, BigInt, SmallInt, TinyInt, Bit, NVarChar, VarChar, DateTime, VarBinary, Guid }
 
 sealed class TType
 {
-    public K Kind; public int Len; public byte Prec = 18, Scale;
+    public K Kind; public int Len;
     public TType(K k, int len = 0) { Kind = k; Len = len; }
     public static readonly TType Int = new(K.Int), BigInt = new(K.BigInt), Bit = new(K.Bit), DateTime = new(K.DateTime),
-        Guid = new(K.Guid), Float = new(K.Float), NVarMax = new(K.NVarChar, -1), NVar128 = new(K.NVarChar, 128),
+        Guid = new(K.Guid), NVarMax = new(K.NVarChar, -1), NVar128 = new(K.NVarChar, 128),
         VarBinMax = new(K.VarBinary, -1), SmallInt = new(K.SmallInt);
     public bool IsString => Kind is K.NVarChar or K.VarChar;
     public bool IsMax => Len < 0;
@@ -22,7 +22,7 @@ sealed class TType
     public string Decl => Kind switch
     {
         K.NVarChar => $"nvarchar({Len})", K.VarChar => $"varchar({Len})", K.VarBinary => $"varbinary({Len})",
-        K.Decimal => $"decimal({Prec},{Scale})", K.Guid => "uniqueidentifier",
+        K.Guid => "uniqueidentifier",
         _ => Kind.ToString().ToLowerInvariant()
     };
 
@@ -33,32 +33,19 @@ sealed class TType
         string name = decl, args = null;
         int p = decl.IndexOf('(');
         if (p > 0) { name = decl[..p].Trim(); args = decl[(p + 1)..].TrimEnd(')'); }
-        int a0 = 0, a1 = 0;
-        if (args != null)
-        {
-            var parts = args.Split(',');
-            a0 = parts[0].Trim() == "max" ? -1 : int.Parse(parts[0]);
-            if (parts.Length > 1) a1 = int.Parse(parts[1]);
-        }
+        int a0 = args == null ? 1 : args.Trim() == "max" ? -1 : int.TryParse(args, out var n) ? n : 0;
         switch (name)
         {
-            case "int": case "integer": return Int;
+            case "int": return Int;
             case "bigint": return BigInt;
             case "smallint": return SmallInt;
             case "tinyint": return new(K.TinyInt);
             case "bit": return Bit;
-            case "nvarchar": case "nchar": case "sysname": case "ntext": case "xml":
-                return new(K.NVarChar, name == "sysname" ? 128 : name is "ntext" or "xml" ? -1 : args == null ? 1 : a0);
-            case "varchar": case "char": case "text":
-                return new(K.VarChar, name == "text" ? -1 : args == null ? 1 : a0);
-            case "datetime": case "smalldatetime": case "date": case "datetime2": return DateTime;
-            case "varbinary": case "binary": case "image": case "timestamp": case "rowversion":
-                return new(K.VarBinary, name is "image" ? -1 : name is "timestamp" or "rowversion" ? 8 : args == null ? 1 : a0);
+            case "nvarchar": return new(K.NVarChar, a0);
+            case "varchar": case "char": return new(K.VarChar, a0);
+            case "datetime": return DateTime;
+            case "varbinary": return new(K.VarBinary, a0);
             case "uniqueidentifier": return Guid;
-            case "float": case "real": return Float;
-            case "decimal": case "numeric": case "money": case "smallmoney":
-                var t = new TType(K.Decimal) { Prec = (byte)(name.EndsWith("money") ? 19 : args == null ? 18 : a0), Scale = (byte)(name.EndsWith("money") ? 4 : a1) };
-                return t;
         }
         return null;
     }
@@ -72,31 +59,22 @@ sealed class TType
             var t = Parse(ps.Count > 0 ? $"{name}({string.Join(",", ps)})" : name);
             if (t != null) return t;
         }
-        else if (dt is UserDataTypeReference u && u.Name.BaseIdentifier.Value.Equals("sysname", StringComparison.OrdinalIgnoreCase))
-            return NVar128;
         throw new SqlErr(2715, $"Column, parameter, or variable: Cannot find data type {dt?.Name?.BaseIdentifier?.Value}.");
     }
 
     // ---- values: SQLite-side representation ----
     public const string DtFmt = "yyyy-MM-dd HH:mm:ss.fff";
 
-    // C# value (from TDS or SQLite) -> what we keep in SQLite for this type.
-    public static object ToDb(object v, TType t = null)
+    // C# value (from TDS or the catalog) -> what we keep in SQLite.
+    public static object ToDb(object v)
     {
         switch (v)
         {
             case null or DBNull: return null;
             case bool b: return b ? 1L : 0L;
             case int or short or byte or long: return Convert.ToInt64(v);
-            case decimal d: return t?.Kind is K.Int or K.BigInt ? (object)(long)d : (double)d;
-            case float f: return (double)f;
             case System.DateTime dt: return dt.ToString(DtFmt, CultureInfo.InvariantCulture);
             case System.Guid g: return g.ToString().ToUpperInvariant();
-        }
-        if (t != null && v is string str)
-        {
-            if (t.Kind == K.DateTime) return ConvDate(str, "mdy");
-            if (t.Kind == K.Guid) return ConvGuid(str);
         }
         return v;
     }
@@ -147,7 +125,7 @@ sealed class TType
             TType c = v switch
             {
                 long l => l is >= int.MinValue and <= int.MaxValue ? Int : BigInt,
-                double => Float, byte[] => VarBinMax, string s => s.Length > 4000 ? NVarMax : new TType(K.NVarChar, 4000),
+                byte[] => VarBinMax, string s => s.Length > 4000 ? NVarMax : new TType(K.NVarChar, 4000),
                 _ => null
             };
             if (c == null) continue;
@@ -158,7 +136,7 @@ sealed class TType
 
     public static string ToText(object v) => v switch
     {
-        null or DBNull => null, double d => d.ToString("R", CultureInfo.InvariantCulture),
+        null or DBNull => null,
         byte[] b => Encoding.UTF8.GetString(b), _ => Convert.ToString(v, CultureInfo.InvariantCulture)
     };
 }

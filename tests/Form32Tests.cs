@@ -60,19 +60,22 @@ namespace Tests
                             new System.Collections.Generic.KeyValuePair<string, byte[]>("Software/bin/app.exe", new byte[] { 1, 2, 3 }) });
 
                 using (Form32 form = Open())
-                using (Dialogs dialogs = new Dialogs())
+                using (Dialogs dialogs = new Dialogs("Подробности", "Закрыть"))
                 {
                     Connect(form, SqlServerFixture.SaPassword);
                     form.txtSettings.Text = settings;
                     form.txtAppFolder.Text = Path.Combine(dir, "App");
                     form.btnInstall.PerformClick();
                     DateTime end = DateTime.Now.AddSeconds(60);
-                    while (!dialogs.Seen.Any(s => s.Contains("Процесс установки БД")) && DateTime.Now < end)
+                    while (dialogs.Seen.Count < 2 && DateTime.Now < end)
                     {
                         Application.DoEvents();
                         Thread.Sleep(20);
                     }
-                    Assert.Contains("| Процесс установки БД завершен! |", dialogs.Seen.Single());
+                    // The result, and its details button showing the install log.
+                    Assert.Contains("| Процесс установки БД завершен! |", dialogs.Seen[0]);
+                    Assert.StartsWith("Журнал создания БД | ", dialogs.Seen[1]);
+                    Assert.Contains("История установки записана.", dialogs.Seen[1]);
                     Assert.Contains("История установки записана.", form.txtLog.Text);
                 }
 

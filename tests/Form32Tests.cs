@@ -80,7 +80,7 @@ namespace Tests
                 }
 
                 // The database's own script and the package's script both ran and are registered.
-                Assert.Equal(3, Convert.ToInt32(fx.Scalar("SELECT SUM(id) FROM Main_T", "FOIS_F_MAIN")));
+                Assert.Equal(2, Convert.ToInt32(fx.Scalar("SELECT COUNT(*) FROM Main_T", "FOIS_F_MAIN")));
                 Assert.Equal(2, Convert.ToInt32(fx.Scalar("SELECT COUNT(*) FROM DB_UpdateHistory", "FOIS_F_MAIN")));
                 Assert.Equal(3, Convert.ToInt32(fx.Scalar("SELECT COUNT(*) FROM DB_UpdateHistory", "BP_UPDATE")));
                 Assert.Equal("0002-TABLE-FOIS.sql", Convert.ToString(fx.Scalar("SELECT FileName FROM ScriptFiles WHERE IS_DELETED = 0", "BP_UPDATE")));

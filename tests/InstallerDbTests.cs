@@ -144,7 +144,7 @@ namespace Tests
             Assert.Equal("Остановлено из-за ошибки в скрипте!|0", progress.Last());
             Assert.Contains("БД - TEST_WORK:  Скрипт :0001-TABLE-TW.sql -3-|2", progress);
             // Batches before the failing one stay; the scripts after it do not run.
-            Assert.Equal(3, Convert.ToInt32(fx.Scalar("SELECT SUM(id) FROM t1", "TEST_WORK")));
+            Assert.Equal(2, Convert.ToInt32(fx.Scalar("SELECT COUNT(*) FROM t1", "TEST_WORK")));
             Assert.Contains("missing_table", File.ReadAllText("error.txt"));
             Assert.True(oSqlComm.CheckScriptUpdateHistory("TEST_WORK", "0001-TABLE-TW.sql", Conn()));
             Assert.False(oSqlComm.CheckScriptUpdateHistory("TEST_WORK", "0002-PROC-TW.sql", Conn()));

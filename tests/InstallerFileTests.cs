@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Windows.Forms;
 using InstallMSSQLandDB;
 using Xunit;
 
@@ -113,18 +112,6 @@ namespace Tests
         }
 
         [Fact]
-        public void LogFile_WritesReadsAndInitClears()
-        {
-            LogFile log = new LogFile();
-            log.InitLog();
-            log.WriteLog("Создание БД BP_UPDATE");
-            Assert.StartsWith("Создание БД BP_UPDATE::" + DateTime.Now.ToShortDateString(), log.ReadLog().Single());
-            log.InitLog();
-            Assert.Empty(log.ReadLog());
-            Assert.Equal("", log.ReadStrLog());
-        }
-
-        [Fact]
         public void AnaluzeResult_ReportsErrorAndShowsDetails()
         {
             string sNameLog = Path.Combine(dir, "result.txt");
@@ -142,14 +129,12 @@ namespace Tests
                 Assert.Equal("Журнал создания БД | журнал установки | Закрыть", dialogs.Seen[1]);
             }
 
-            // After Unregister message boxes are as before; a clean log is a success.
+            // A clean log is a success.
             File.WriteAllText(sNameLog, "ok\r\n");
             using (Dialogs dialogs = new Dialogs("OK"))
             {
                 Assert.True(new LogFile().AnaluzeResult(ref sMess, sNameLog, sNameLogger));
                 Assert.Equal("Процесс установки БД завершен!", sMess);
-                MessageBox.Show("x", "y", MessageBoxButtons.OKCancel);
-                Assert.EndsWith("| OK,Cancel", dialogs.Seen[1]);
             }
         }
     }

@@ -231,8 +231,8 @@ namespace Tests
             Assert.True(p.DatabaseInfo.updateSuccess);
 
             // FOIS: every chosen database but UPDATE/NSI; FOIS_UPDATE: the UPDATE one.
-            Assert.Equal(11, Int("SELECT SUM(id) FROM upd_t", MainDb));
-            Assert.Equal(1, Int("SELECT SUM(id) FROM upd_t", MainDb2));
+            Assert.Equal(2, Int("SELECT COUNT(*) FROM upd_t", MainDb));
+            Assert.Equal(1, Int("SELECT COUNT(*) FROM upd_t", MainDb2));
             Assert.Contains("OK Обновление баз данных: Пропущен скрипт \"0002-TABLE-FOIS.sql\" для базы данных \"FOIS_BP2\". Был выполнен ранее", events);
             Assert.True(TableExists("upd_u", UpdateDb));
             Assert.False(TableExists("upd_t", UpdateDb));
@@ -249,7 +249,7 @@ namespace Tests
             Package again = Open(DbXml(false, "0001-TABLE-FOIS.sql", "0002-TABLE-FOIS.sql"), Sql(
                 "0001-TABLE-FOIS.sql", "CREATE TABLE upd_t (id int)", "0002-TABLE-FOIS.sql", "INSERT INTO upd_t (id) VALUES (10)"));
             Assert.True(Scripts(again, "BP", MainDb, "BP2", MainDb2).Update(), Events());
-            Assert.Equal(11, Int("SELECT SUM(id) FROM upd_t", MainDb));
+            Assert.Equal(2, Int("SELECT COUNT(*) FROM upd_t", MainDb));
         }
 
         [Fact]

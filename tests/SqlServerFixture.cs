@@ -2,13 +2,12 @@ using System;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
-using Xunit;
 
 namespace Tests
 {
     /// <summary>
     /// Starts the SQL Server stand-in (stubs/SqlServer, built by tests/run.sh) on a free port of
-    /// 127.0.0.1 with a temporary data folder, once for the tests of the "server" collection.
+    /// 127.0.0.1 with a temporary data folder, once for each test class that takes it.
     /// Its SQL Browser answers on the port that App.config gives the SMO stand-in.
     /// </summary>
     public sealed class SqlServerFixture : IDisposable
@@ -59,7 +58,4 @@ namespace Tests
             Directory.Delete(DataDir, true);
         }
     }
-
-    [CollectionDefinition("server")]
-    public class ServerCollection : ICollectionFixture<SqlServerFixture> { }
 }

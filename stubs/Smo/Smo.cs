@@ -23,9 +23,9 @@ namespace Microsoft.SqlServer.Management.Smo
         public ServerConnection ConnectionContext { get; private set; }
     }
 
-    public enum BackupActionType { Database, Files, Log }
+    public enum BackupActionType { Database }
 
-    public enum DeviceType { LogicalDevice, Tape, File, Pipe, VirtualDevice, Url }
+    public enum DeviceType { File }
 
     public class SmoException : Exception
     {
@@ -65,14 +65,10 @@ namespace Microsoft.SqlServer.Management.Smo
         /// </summary>
         public void SqlBackup(Server srv)
         {
-            StringBuilder sql = new StringBuilder("BACKUP " + (Action == BackupActionType.Log ? "LOG " : "DATABASE ") + QuoteName(Database) + " TO ");
+            StringBuilder sql = new StringBuilder("BACKUP DATABASE " + QuoteName(Database) + " TO ");
             for (int i = 0; i < Devices.Count; i++)
-                sql.Append((i > 0 ? ", " : "") + (Devices[i].Value == DeviceType.File ? "DISK" : "TAPE") + " = N'" + Devices[i].Key.Replace("'", "''") + "'");
+                sql.Append((i > 0 ? ", " : "") + "DISK = N'" + Devices[i].Key.Replace("'", "''") + "'");
             sql.Append(" WITH " + (Initialize ? "INIT" : "NOINIT") + ", RETAINDAYS = " + RetainDays);
-            if (FormatMedia)
-                sql.Append(", FORMAT");
-            if (Incremental)
-                sql.Append(", DIFFERENTIAL");
 
             SqlConnection connection = srv.ConnectionContext.Open();
             SqlInfoMessageEventHandler onInfo = (s, e) => Raise(Information, e.Errors);
@@ -121,9 +117,8 @@ namespace Microsoft.SqlServer.Management.Smo
         public static DataTable EnumAvailableSqlServers()
         {
             DataTable table = new DataTable("SqlServers");
-            foreach (string column in new[] { "Name", "Server", "Instance", "IsClustered", "Version" })
-                table.Columns.Add(column, typeof(string));
-            table.Columns.Add("IsLocal", typeof(bool));
+            table.Columns.Add("Name", typeof(string));
+            table.Columns.Add("Version", typeof(string));
 
             string host = ConfigurationManager.AppSettings["SqlBrowserHost"] ?? "127.0.0.1";
             int port = int.Parse(ConfigurationManager.AppSettings["SqlBrowserPort"] ?? "1434");
@@ -155,20 +150,15 @@ namespace Microsoft.SqlServer.Management.Smo
                 string[] parts = instanceText.Split(';');
                 for (int i = 0; i + 1 < parts.Length; i += 2)
                     values[parts[i]] = parts[i + 1];
-                string instance, server, version, tcp, clustered;
-                values.TryGetValue("InstanceName", out instance);
-                values.TryGetValue("ServerName", out server);
+                string version, tcp;
                 values.TryGetValue("Version", out version);
                 values.TryGetValue("tcp", out tcp);
-                values.TryGetValue("IsClustered", out clustered);
                 // The name is given with the address asked, so a connection by it reaches the same
-                // host: a named instance as host\instance, a default one on another port as host,port.
+                // host: on another port than 1433 as host,port.
                 string name = host;
-                if (!string.IsNullOrEmpty(instance) && string.Compare(instance, "MSSQLSERVER", true) != 0)
-                    name += "\\" + instance;
-                else if (!string.IsNullOrEmpty(tcp) && tcp != "1433")
+                if (!string.IsNullOrEmpty(tcp) && tcp != "1433")
                     name += "," + tcp;
-                table.Rows.Add(name, server, instance, clustered, version ?? "", true);
+                table.Rows.Add(name, version ?? "");
             }
             return table;
         }

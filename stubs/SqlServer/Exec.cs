@@ -119,14 +119,14 @@ sealed partial class Session
             throw new SqlErr(40000, "This form of EXECUTE is not supported by this stand-in.");
         var name = pr.ProcedureReference.ProcedureReference.Name.BaseIdentifier.Value;
         var args = pr.Parameters.Select(p => TType.ToText(Eval(p.ParameterValue, f, out _))).ToList();
-        string Arg(int i) => i < args.Count ? args[i] : null;
         switch (name.ToLowerInvariant())
         {
-            case "sp_adduser":
-                CreateUser(Arg(1) ?? Arg(0), Arg(0));
-                if (Arg(2) != null) AddRoleMember(Arg(2), Arg(1) ?? Arg(0));
+            // sp_adduser login, user, role: the three-argument form that AssignPermissionsDB sends.
+            case "sp_adduser" when args.Count == 3:
+                CreateUser(args[1], args[0]);
+                AddRoleMember(args[2], args[1]);
                 break;
-            case "sp_addrolemember": AddRoleMember(Arg(0), Arg(1)); break;
+            case "sp_addrolemember" when args.Count == 2: AddRoleMember(args[0], args[1]); break;
             default: throw new SqlErr(40000, $"EXECUTE of '{name}' is not supported by this stand-in.");
         }
     }

@@ -52,12 +52,8 @@ static class Program
                 {
                     var from = new IPEndPoint(IPAddress.Any, 0);
                     var req = udp.Receive(ref from);
-                    if (req.Length == 0 || req[0] is not (2 or 3 or 4)) continue;
-                    if (req[0] == 4)
-                    {
-                        var inst = Encoding.ASCII.GetString(req, 1, req.Length - 1).TrimEnd('\0');
-                        if (!inst.Equals("MSSQLSERVER", StringComparison.OrdinalIgnoreCase)) continue;
-                    }
+                    // CLNT_UCAST_EX (3), the request the SMO stand-in sends for the server list
+                    if (req.Length != 1 || req[0] != 3) continue;
                     var text = $"ServerName;{Environment.MachineName};InstanceName;MSSQLSERVER;IsClustered;No;Version;16.0.1000.6;tcp;{srv.Port};;";
                     var body = Encoding.ASCII.GetBytes(text);
                     var resp = new byte[3 + body.Length];

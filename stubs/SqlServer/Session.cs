@@ -264,9 +264,6 @@ sealed partial class Session
             case InsertStatement ins: Insert(ins, f); return false;
             case UpdateStatement up: Update(up, f); return false;
             case DeleteStatement del: Delete(del, f); return false;
-            case BeginTransactionStatement: BeginTran(); return false;
-            case CommitTransactionStatement: EndTran(true); return false;
-            case RollbackTransactionStatement: EndTran(false); return false;
             case PredicateSetStatement pss when pss.Options == SetOptions.NoCount:
                 noCount = pss.IsOn;
                 return false;
@@ -276,7 +273,7 @@ sealed partial class Session
                     if (c is GeneralSetCommand g && g.CommandType == GeneralSetCommandType.DateFormat)
                     {
                         var fmt = (g.Parameter is StringLiteral sl ? sl.Value : g.Parameter is IdentifierLiteral il ? il.Value : Text(g.Parameter)).ToLowerInvariant();
-                        if (fmt is not ("dmy" or "mdy" or "ymd" or "ydm" or "myd" or "dym")) throw new SqlErr(2741, "SET DATEFORMAT date order not supported.");
+                        if (fmt is not ("dmy" or "mdy")) throw new SqlErr(2741, "SET DATEFORMAT date order not supported.");
                         dateFormat = fmt;
                     }
                     else throw new SqlErr(40000, "SET option not supported by this stand-in: " + Text(c));
@@ -307,7 +304,7 @@ sealed partial class Session
             case K.DateTime: return TType.ConvDate(v is string ? v : TType.ToText(v), "ymd");
             case K.Guid: return TType.ConvGuid(v);
             case K.Bit: return v is string s ? (s.Equals("true", StringComparison.OrdinalIgnoreCase) ? 1L : s.Equals("false", StringComparison.OrdinalIgnoreCase) ? 0L : long.Parse(s) != 0 ? 1L : 0L) : Convert.ToDouble(v) != 0 ? 1L : 0L;
-            case K.Int: case K.BigInt: case K.SmallInt: case K.TinyInt:
+            case K.Int: case K.BigInt: case K.SmallInt:
                 if (v is string str) return long.TryParse(str.Trim(), out var l) ? l : throw new SqlErr(245, $"Conversion failed when converting the varchar value '{str}' to data type int.");
                 return Convert.ToInt64(v);
             case K.NVarChar: case K.VarChar:

@@ -14,13 +14,9 @@ static class Coll
     public static readonly byte[] Server = { 0x19, 0x04, 0xD0, 0x00, 0x00 };
     public static readonly Encoding Ansi;
     static Coll() { Encoding.RegisterProvider(CodePagesEncodingProvider.Instance); Ansi = Encoding.GetEncoding(1251); }
-    public static Encoding For(byte[] c)
-    {
-        if (c == null || c.Length < 5) return Ansi;
-        int lcid = c[0] | c[1] << 8 | (c[2] & 0x0F) << 16;
-        int cp = c[4] != 0 ? 1252 : lcid switch { 0x419 or 0x422 or 0x423 or 0x402 or 0x42F or 0x81A or 0x43F => 1251, 0x405 or 0x415 or 0x40E => 1250, _ => 1252 };
-        return Encoding.GetEncoding(cp);
-    }
+    // Text parameters come in the server's collation (the client takes it from the login answer).
+    public static Encoding For(byte[] c) => c.AsSpan().SequenceEqual(Server) ? Ansi
+        : throw new SqlErr(40000, "Only the server collation Cyrillic_General_CI_AS is supported by this stand-in.");
 }
 
 // Reads a request payload.
@@ -171,7 +167,6 @@ sealed class TdsOut
             case K.Int: B(0x26); B(4); break;
             case K.BigInt: B(0x26); B(8); break;
             case K.SmallInt: B(0x26); B(2); break;
-            case K.TinyInt: B(0x26); B(1); break;
             case K.Bit: B(0x68); B(1); break;
             case K.DateTime: B(0x6F); B(8); break;
             case K.Guid: B(0x24); B(16); break;
@@ -192,12 +187,12 @@ sealed class TdsOut
         if (v is DBNull) v = null;
         switch (t.Kind)
         {
-            case K.Int: case K.BigInt: case K.SmallInt: case K.TinyInt:
+            case K.Int: case K.BigInt: case K.SmallInt:
                 {
-                    int n = t.Kind switch { K.Int => 4, K.BigInt => 8, K.SmallInt => 2, _ => 1 };
+                    int n = t.Kind switch { K.Int => 4, K.BigInt => 8, _ => 2 };
                     if (v == null) { B(0); return; }
                     long l = ToLong(v); B((byte)n);
-                    if (n == 8) I64(l); else if (n == 4) I32(checked((int)l)); else if (n == 2) U16((short)l); else B((byte)l);
+                    if (n == 8) I64(l); else if (n == 4) I32(checked((int)l)); else U16((short)l);
                     return;
                 }
             case K.Bit: if (v == null) B(0); else { B(1); B((byte)(ToLong(v) != 0 ? 1 : 0)); } return;

@@ -239,7 +239,7 @@ sealed class Tr
                 case "GETDATE" when ps.Count == 0: t = TType.DateTime; return "t_getdate()";
                 case "UPPER": return $"upper({A0(out t)})";
                 case "COUNT": t = TType.Int; return $"count({(fc.UniqueRowFilter == UniqueRowFilter.Distinct ? "DISTINCT " : "")}{A(0)})";
-                case "SUM": case "MAX": return $"{name.ToLowerInvariant()}({(fc.UniqueRowFilter == UniqueRowFilter.Distinct ? "DISTINCT " : "")}{A0(out t)})";
+                case "MAX": return $"max({A0(out t)})";
                 case "DB_NAME" when ps.Count == 1: t = TType.NVar128; return $"t_dbname({A(0)})";
                 case "IS_SRVROLEMEMBER" when ps.Count == 1: t = TType.Int; return Param(S.IsSrvRoleMember(TType.ToText(S.Eval(ps[0], F, out _))));
             }

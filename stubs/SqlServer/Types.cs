@@ -6,7 +6,7 @@ using Microsoft.SqlServer.TransactSql.ScriptDom;
 
 namespace SqlServerStandIn;
 
-enum K { Int, BigInt, SmallInt, TinyInt, Bit, NVarChar, VarChar, DateTime, VarBinary, Guid }
+enum K { Int, BigInt, SmallInt, Bit, NVarChar, VarChar, DateTime, VarBinary, Guid }
 
 sealed class TType
 {
@@ -39,7 +39,6 @@ sealed class TType
             case "int": return Int;
             case "bigint": return BigInt;
             case "smallint": return SmallInt;
-            case "tinyint": return new(K.TinyInt);
             case "bit": return Bit;
             case "nvarchar": return new(K.NVarChar, a0);
             case "varchar": case "char": return new(K.VarChar, a0);

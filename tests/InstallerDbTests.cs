@@ -96,6 +96,12 @@ namespace Tests
                 Assert.Equal(2, dialogs.Seen.Count);
             }
             Assert.Equal(0, Convert.ToInt32(fx.Scalar("SELECT COUNT(*) FROM marker", "TEST_CREATE")));
+            // The pooled connections of the checks above are still in the database: the drop is refused and logged.
+            using (Dialogs dialogs = new Dialogs("Yes", "Yes"))
+                Assert.Equal(0, cdb.CreateDb(true));
+            using (StreamReader log = new StreamReader(new FileStream("InstallDB.log", FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                Assert.Contains("ошибка удаления базы данных TEST_CREATE. Cannot drop database \"TEST_CREATE\" because it is currently in use.", log.ReadToEnd());
+            SqlConnection.ClearAllPools();
             using (Dialogs dialogs = new Dialogs("Yes", "Yes"))
                 Assert.Equal(1, cdb.CreateDb(true));
             Assert.Throws<SqlException>(() => fx.Scalar("SELECT COUNT(*) FROM marker", "TEST_CREATE"));

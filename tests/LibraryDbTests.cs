@@ -277,33 +277,35 @@ namespace Tests
         {
             NewDb("FOIS_BK");
             string quarters = new[] { 1, 2, 3, 7, 8, 9 }.Contains(DateTime.Now.Month) ? "1and3" : "2and4";
-            // C:\Backup of the code is mapped by the stand-in below its data folder.
-            string bak = Path.Combine(fx.DataDir, "backup", "C", "Backup", "NVA_FOIS_" + quarters + "_Quarters_FOIS_BK.bak");
+            string folder = Path.Combine(dir, "backup");
             const string ok = "OK Резервное копирование базы данных \"FOIS_BK\": ";
             Package p = Open(DbXml(false, "0021-TABLE-FOIS.sql"), Sql("0021-TABLE-FOIS.sql", "CREATE TABLE bk_t (id int)"));
 
             ScriptFiles s = Scripts(p, "BK", "FOIS_BK");
             s.BackupBeforeUpdate = true;
-            s.Backup2FolderFullName = @"C:\Backup";
+            s.Backup2FolderFullName = folder;
             Assert.True(s.Update(), Events());
             Assert.Contains(ok, events);
-            Assert.Equal(1, BackupSets(bak));
+            Assert.True(File.Exists(Path.Combine(folder, "NVA_FOIS_" + quarters + "_Quarters_FOIS_BK.bak")));
             Assert.True(TableExists("bk_t", "FOIS_BK"));
 
-            // Same quarter, same file: INIT is refused over the unexpired set, the retry appends.
+            // Same quarter, same file: INIT is refused over the unexpired set, the retry without it succeeds.
             events.Clear();
             Assert.True(s.Update(), Events());
             Assert.Contains(ok, events);
-            Assert.Equal(2, BackupSets(bak));
-        }
+            List<string> messages = (List<string>)typeof(ScriptFiles).Assembly.GetType("UpdatePackage.backupDatabase")
+                .GetField("ServerMessagesEvent", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            int refused = messages.FindIndex(m => m.Contains("expires on") && m.Contains("and cannot be overwritten"));
+            Assert.InRange(refused, 0, messages.FindLastIndex(m => m.StartsWith("BACKUP DATABASE successfully")) - 1);
 
-        /// <summary>Backup sets in the stand-in's backup file: "SSBAK001" then their count.</summary>
-        static int BackupSets(string file)
-        {
-            Assert.True(File.Exists(file), file);
-            byte[] b = File.ReadAllBytes(file);
-            Assert.Equal("SSBAK001", Encoding.ASCII.GetString(b, 0, 8));
-            return BitConverter.ToInt32(b, 8);
+            // A backup that can't start is reported, not thrown.
+            events.Clear();
+            ScriptFiles missing = Scripts(p, "BK", "FOIS_BK_MISSING");
+            missing.ChosenToUpdate_SqlConnectionStringBuilders_Dictionary["BK"].ConnectRetryCount = 0;   // the client would retry the login after 10 s
+            missing.BackupBeforeUpdate = true;
+            missing.Backup2FolderFullName = folder;
+            Assert.False(missing.Update());
+            Assert.Contains(events, e => e.StartsWith("FAIL Резервное копирование базы данных \"FOIS_BK_MISSING\": ") && e.Contains("FOIS_BK_MISSING"));
         }
 
         [Fact]

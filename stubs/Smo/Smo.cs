@@ -60,8 +60,8 @@ namespace Microsoft.SqlServer.Management.Smo
 
         /// <summary>
         /// Sends BACKUP DATABASE with the options set; each server message is raised as
-        /// Information, Complete follows a success, and a server error is raised as Information,
-        /// then thrown as SmoException.
+        /// Information, Complete follows a success, and a server error, one at the open too, is raised
+        /// as Information, then thrown as SmoException.
         /// </summary>
         public void SqlBackup(Server srv)
         {
@@ -70,11 +70,12 @@ namespace Microsoft.SqlServer.Management.Smo
                 sql.Append((i > 0 ? ", " : "") + "DISK = N'" + Devices[i].Key.Replace("'", "''") + "'");
             sql.Append(" WITH " + (Initialize ? "INIT" : "NOINIT") + ", RETAINDAYS = " + RetainDays);
 
-            SqlConnection connection = srv.ConnectionContext.Open();
+            SqlConnection connection = srv.ConnectionContext.SqlConnectionObject;
             SqlInfoMessageEventHandler onInfo = (s, e) => Raise(Information, e.Errors);
             connection.InfoMessage += onInfo;
             try
             {
+                srv.ConnectionContext.Open();
                 using (SqlCommand command = new SqlCommand(sql.ToString(), connection))
                 {
                     command.CommandTimeout = 0;

@@ -42,7 +42,8 @@ sealed partial class Session
                     var d = srv.Db(n.Value);
                     if (d == null) throw new SqlErr(3701, $"Cannot drop the database '{n.Value}', because it does not exist or you do not have permission.");
                     if (d.Id == 1) throw new SqlErr(3708, $"Cannot drop the database '{d.Name}' because it is a system database.");
-                    if (d.Id == Db) throw new SqlErr(3702, $"Cannot drop database \"{d.Name}\" because it is currently in use.");
+                    // In use while any session, a sleeping pooled one too, has it as its database.
+                    lock (srv.Lock) if (srv.Sessions.Any(s => s.Db == d.Id)) throw new SqlErr(3702, $"Cannot drop database \"{d.Name}\" because it is currently in use.");
                     DropConns(d.Id);
                     lock (srv.Lock) srv.Cat.Dbs.Remove(d);
                     srv.Save();
@@ -194,7 +195,7 @@ sealed partial class Session
 
     string MapPath(string p)
     {
-        if (p.StartsWith('/')) return p;
+        if (p.StartsWith('/')) return Path.Combine(p.Split('\\'));
         var parts = p.Replace('/', '\\').Split('\\', StringSplitOptions.RemoveEmptyEntries).Select(x => x.TrimEnd(':')).ToArray();
         return Path.Combine(new[] { srv.Data, "backup" }.Concat(parts).ToArray());
     }
@@ -245,6 +246,7 @@ sealed partial class Session
             }
             sets.Clear();
         }
+        var watch = System.Diagnostics.Stopwatch.StartNew();
         var tmp = Path.Combine(srv.Data, $"backup-{Guid.NewGuid():N}.tmp");
         byte[] data;
         using (var c = srv.Open(d.Id))
@@ -261,7 +263,8 @@ sealed partial class Session
             foreach (var (s, b) in sets) { w.Write(JsonSerializer.Serialize(s)); w.Write((long)b.Length); w.Write(b); }
         }
         long pages = Math.Max(1, data.Length / 8192);
+        double secs = Math.Max(0.001, watch.Elapsed.TotalSeconds);
         o.Message(true, 4035, 0, $"Processed {pages} pages for database '{d.Name}', file '{d.Name}' on file {sets.Count}.", ServerName);
-        o.Message(true, 3014, 0, $"BACKUP DATABASE successfully processed {pages} pages in 0.010 seconds ({data.Length / 1048576.0 / 0.01:0.000} MB/sec).", ServerName);
+        o.Message(true, 3014, 0, $"BACKUP DATABASE successfully processed {pages} pages in {secs.ToString("0.000", CultureInfo.InvariantCulture)} seconds ({(data.Length / 1048576.0 / secs).ToString("0.000", CultureInfo.InvariantCulture)} MB/sec).", ServerName);
     }
 }

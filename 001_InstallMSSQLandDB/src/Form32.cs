@@ -163,20 +163,20 @@ namespace InstallMSSQLandDB
             btnListServer.Click += btnListServer_Click;
             btnConnect.Click += btnConnect_Click;
             btnInstall.Click += btnInstall_Click;
-            btnCancel.Click += (s, e) => { if (work != null) work.CancelRequested = true; };
-            btnDelete.Click += (s, e) => { if (Connected()) oSqlComm.DeleteDataBase(txtDeleteList.Text, sqlConn, chkAskEach.Checked, chkDeleteLogins.Checked); };
-            btnRename.Click += (s, e) => RunSql((ref string m) => oSqlComm.RenameDB(txtDbName.Text, txtNewName.Text, sqlConn, ref m));
-            btnCreateHistory.Click += (s, e) => RunSql((ref string m) => oSqlComm.CreateTableHistory(txtDbName.Text, sqlConn, ref m));
+            btnCancel.Click += btnCancel_Click;
+            btnDelete.Click += btnDelete_Click;
+            btnRename.Click += btnRename_Click;
+            btnCreateHistory.Click += btnCreateHistory_Click;
             btnListDB.Click += btnListDB_Click;
             btnFindDB.Click += btnFindDB_Click;
-            btnGRBS.Click += (s, e) => { string m = ""; oSqlComm.FillComboBox(Application.StartupPath + "\\GRBS.txt", ref cmbGRBS, ref m); WriteLog(m); };
-            btnListLogins.Click += (s, e) => RunUsers((ref string l, ref string m) => oSqlComm.GetListUsers(sqlConn, ref l, ref m));
-            btnListUsersDB.Click += (s, e) => RunUsers((ref string l, ref string m) => oSqlComm.GetListUsersDB(txtUsersDb.Text, sqlConn, ref l, ref m));
-            btnAssign.Click += (s, e) => RunSql((ref string m) => oSqlComm.AssignPermissionsDB(txtUsers.Text, txtUsersDb.Text, sqlConn, ref m));
-            btnAddRole.Click += (s, e) => RunSql((ref string m) => crtUsr.AddRoleDb(txtUsers.Text, txtUsersDb.Text, sqlConn, ref m));
-            btnCreateUsers.Click += (s, e) => RunSql((ref string m) => crtUsr.CreateUsers(txtUsersDb.Text, sqlConn, ref m));
-            btnUsersFromList.Click += (s, e) => RunSql((ref string m) => LoadSettings(ref m) && crtUsr.CreateUsersDbfromList(txtUsersDb.Text, sqlConn, parser, ref m));
-            btnLinkUsers.Click += (s, e) => RunSql(LinkSettingsUsers);
+            btnGRBS.Click += btnGRBS_Click;
+            btnListLogins.Click += btnListLogins_Click;
+            btnListUsersDB.Click += btnListUsersDB_Click;
+            btnAssign.Click += btnAssign_Click;
+            btnAddRole.Click += btnAddRole_Click;
+            btnCreateUsers.Click += btnCreateUsers_Click;
+            btnUsersFromList.Click += btnUsersFromList_Click;
+            btnLinkUsers.Click += btnLinkUsers_Click;
         }
 
         static void Place(Control parent, Control control, int x, int y, int width, string text = null)
@@ -221,53 +221,19 @@ namespace InstallMSSQLandDB
             return sqlConn != null;
         }
 
-        delegate bool SqlAction(ref string sMess);
-        delegate bool ListAction(ref string sList, ref string sMess);
-
-        void RunSql(SqlAction action)
+        // Итог действия в журнал и в окно сообщения
+        void ShowResult(bool bRes, string sMess)
         {
-            if (!Connected())
-                return;
-            string sMess = "";
-            bool bRes = action(ref sMess);
             if (String.IsNullOrEmpty(sMess))
                 sMess = bRes ? "Выполнено." : "Ошибка выполнения.";
             WriteLog((bRes ? "" : "*** ") + sMess);
             MessageBox.Show(sMess, bRes ? "Сообщение" : "Ошибка");
         }
 
-        void RunUsers(ListAction action)
-        {
-            if (!Connected())
-                return;
-            string sList = "", sMess = "";
-            if (action(ref sList, ref sMess))
-                txtUsers.Text = sList;
-            else
-                MessageBox.Show(sMess, "Ошибка");
-        }
-
         bool LoadSettings(ref string sMess)
         {
             parser = new ParserXml();
             return parser.LoadXml(txtSettings.Text, ref sMess);
-        }
-
-        bool LinkSettingsUsers(ref string sMess)
-        {
-            if (!LoadSettings(ref sMess))
-                return false;
-            bool bRes = true;
-            foreach (string sNode in parser.ListNode)
-            {
-                parser.GetAtrDB(sNode);
-                if (parser.atrDB.Users.Length > 0 && !crtUsr.CreateAndLinkPrincipal(parser, sqlConn))
-                {
-                    sMess += String.Format("Ошибка привязки пользователей к БД {0}.\r\n", parser.atrDB.NameDB);
-                    bRes = false;
-                }
-            }
-            return bRes;
         }
 
         void btnListServer_Click(object sender, EventArgs e)
@@ -336,6 +302,109 @@ namespace InstallMSSQLandDB
                 : String.Format("База данных, начинающаяся с {0}, не найдена.", txtDbName.Text);
             lstResult.Items.Clear();
             lstResult.Items.Add(sMess);
+        }
+
+        void btnCancel_Click(object sender, EventArgs e)
+        {
+            if (work != null)
+                work.CancelRequested = true;
+        }
+
+        void btnDelete_Click(object sender, EventArgs e)
+        {
+            if (Connected())
+                oSqlComm.DeleteDataBase(txtDeleteList.Text, sqlConn, chkAskEach.Checked, chkDeleteLogins.Checked);
+        }
+
+        void btnRename_Click(object sender, EventArgs e)
+        {
+            string sMess = "";
+            if (Connected())
+                ShowResult(oSqlComm.RenameDB(txtDbName.Text, txtNewName.Text, sqlConn, ref sMess), sMess);
+        }
+
+        void btnCreateHistory_Click(object sender, EventArgs e)
+        {
+            string sMess = "";
+            if (Connected())
+                ShowResult(oSqlComm.CreateTableHistory(txtDbName.Text, sqlConn, ref sMess), sMess);
+        }
+
+        void btnGRBS_Click(object sender, EventArgs e)
+        {
+            string sMess = "";
+            oSqlComm.FillComboBox(Application.StartupPath + "\\GRBS.txt", ref cmbGRBS, ref sMess);
+            WriteLog(sMess);
+        }
+
+        void btnListLogins_Click(object sender, EventArgs e)
+        {
+            if (!Connected())
+                return;
+            string sList = "", sMess = "";
+            if (oSqlComm.GetListUsers(sqlConn, ref sList, ref sMess))
+                txtUsers.Text = sList;
+            else
+                MessageBox.Show(sMess, "Ошибка");
+        }
+
+        void btnListUsersDB_Click(object sender, EventArgs e)
+        {
+            if (!Connected())
+                return;
+            string sList = "", sMess = "";
+            if (oSqlComm.GetListUsersDB(txtUsersDb.Text, sqlConn, ref sList, ref sMess))
+                txtUsers.Text = sList;
+            else
+                MessageBox.Show(sMess, "Ошибка");
+        }
+
+        void btnAssign_Click(object sender, EventArgs e)
+        {
+            string sMess = "";
+            if (Connected())
+                ShowResult(oSqlComm.AssignPermissionsDB(txtUsers.Text, txtUsersDb.Text, sqlConn, ref sMess), sMess);
+        }
+
+        void btnAddRole_Click(object sender, EventArgs e)
+        {
+            string sMess = "";
+            if (Connected())
+                ShowResult(crtUsr.AddRoleDb(txtUsers.Text, txtUsersDb.Text, sqlConn, ref sMess), sMess);
+        }
+
+        void btnCreateUsers_Click(object sender, EventArgs e)
+        {
+            string sMess = "";
+            if (Connected())
+                ShowResult(crtUsr.CreateUsers(txtUsersDb.Text, sqlConn, ref sMess), sMess);
+        }
+
+        void btnUsersFromList_Click(object sender, EventArgs e)
+        {
+            string sMess = "";
+            if (Connected())
+                ShowResult(LoadSettings(ref sMess) && crtUsr.CreateUsersDbfromList(txtUsersDb.Text, sqlConn, parser, ref sMess), sMess);
+        }
+
+        // Пользователи каждой базы из настроек привязываются к ней
+        void btnLinkUsers_Click(object sender, EventArgs e)
+        {
+            if (!Connected())
+                return;
+            string sMess = "";
+            bool bRes = LoadSettings(ref sMess);
+            if (bRes)
+                foreach (string sNode in parser.ListNode)
+                {
+                    parser.GetAtrDB(sNode);
+                    if (parser.atrDB.Users.Length > 0 && !crtUsr.CreateAndLinkPrincipal(parser, sqlConn))
+                    {
+                        sMess += String.Format("Ошибка привязки пользователей к БД {0}.\r\n", parser.atrDB.NameDB);
+                        bRes = false;
+                    }
+                }
+            ShowResult(bRes, sMess);
         }
 
         #region Установка

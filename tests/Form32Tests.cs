@@ -28,10 +28,10 @@ namespace Tests
             return form;
         }
 
-        void Connect(Form32 form, string password)
+        void Connect(Form32 form, string password, string login = "sa")
         {
             form.cmbServer.Text = fx.Server + "\t(16.0)\tlocal";
-            form.txtLogin.Text = "sa";
+            form.txtLogin.Text = login;
             form.txtPassword.Text = password;
             form.btnConnect.PerformClick();
         }
@@ -102,8 +102,9 @@ namespace Tests
         }
 
         [Fact]
-        public void Mistakes_WrongPasswordAndMissingGrbsAreReported()
+        public void Mistakes_WrongPasswordNoSysadminAndMissingGrbsAreReported()
         {
+            fx.Scalar("CREATE LOGIN [form_plain] WITH PASSWORD = N'Form_Plain_2026'");
             using (Form32 form = Open())
             using (Dialogs dialogs = new Dialogs())
             {
@@ -114,16 +115,22 @@ namespace Tests
                 form.tabs.SelectedIndex = 1;
                 form.btnListDB.PerformClick();
                 Assert.Contains("Нет подключения к серверу.", dialogs.Seen[1]);
+                // A login without sysadmin connects, but its connection is not kept.
+                Connect(form, "Form_Plain_2026", "form_plain");
+                Assert.Contains("Установка баз данных невозможна.", dialogs.Seen[2]);
+                Assert.False(form.btnInstall.Enabled);
+                form.btnListDB.PerformClick();
+                Assert.Contains("Нет подключения к серверу.", dialogs.Seen[3]);
 
                 string grbs = Path.Combine(Application.StartupPath, "GRBS.txt");
                 File.Delete(grbs);
                 form.btnGRBS.PerformClick();
-                Assert.Contains("Отсутствует справочник ГРБС (файл GRBS.txt)", dialogs.Seen[2]);
+                Assert.Contains("Отсутствует справочник ГРБС (файл GRBS.txt)", dialogs.Seen[4]);
                 File.WriteAllLines(grbs, new[] { "001|x|Министерство финансов|a|b|c", "bad line" });
                 form.btnGRBS.PerformClick();
                 File.Delete(grbs);
                 Assert.Equal(new object[] { "001 Министерство финансов" }, form.cmbGRBS.Items.Cast<object>().ToArray());
-                Assert.Equal(3, dialogs.Seen.Count);
+                Assert.Equal(5, dialogs.Seen.Count);
             }
         }
 

@@ -207,7 +207,7 @@ namespace Tests
 
             // Lines with '*' are not deleted; a No keeps the database.
             string sFile = Path.Combine(dir, "delete.txt");
-            File.WriteAllLines(sFile, new[] { "DEL_A", "*DEL_B" });
+            File.WriteAllLines(sFile, new[] { "DEL_A", "*DEL_B", "DEL_NOPE" });
             using (Dialogs dialogs = new Dialogs("No"))
                 oSqlComm.DeleteDataBase(sFile, Conn(), true, false);
             Assert.True(oSqlComm.CheckDB("DEL_A", Conn()));
@@ -216,7 +216,9 @@ namespace Tests
             {
                 oSqlComm.DeleteDataBase(sFile, Conn(), false, true);
                 Assert.Equal(2, dialogs.Seen.Count);
-                Assert.Contains("база данных :DEL_A удалена.", dialogs.Seen[0]);
+                // A failure adds its error to the report and keeps the lines before it.
+                Assert.Contains("база данных :DEL_A удалена.\r\nCannot drop the database 'DEL_NOPE'", dialogs.Seen[0]);
+                Assert.Contains("ошибка удаления базы данных :DEL_NOPE.", dialogs.Seen[0]);
                 Assert.Contains("Имя входа BP_TOP удалено.", dialogs.Seen[1]);
             }
             Assert.False(oSqlComm.CheckDB("DEL_A", Conn()));
@@ -248,6 +250,13 @@ namespace Tests
             Assert.Equal("list_user;", UsersOf("USR_B"));
             // The login exists now, so the list stops at its first entry.
             Assert.False(crtUsr.CreateUsersDbfromList("USR_A", Conn(), parser, ref sMess));
+
+            // A database of the list that doesn't exist: false with its name, and the connection closed again.
+            SqlConnection conn = Conn();
+            parser = Settings("U", "NameDB=\"USR_A\"", "miss_user,Miss_2026,USR_MISSING;");
+            Assert.False(crtUsr.CreateUsersDbfromList("USR_A", conn, parser, ref sMess));
+            Assert.Contains("USR_MISSING", sMess);
+            Assert.Equal(System.Data.ConnectionState.Closed, conn.State);
         }
 
         [Fact]

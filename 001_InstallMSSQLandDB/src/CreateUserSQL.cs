@@ -327,11 +327,9 @@ namespace InstallMSSQLandDB
             SqlCommand command = sqlConn.CreateCommand();
             command.Connection = sqlConn;
             command.CommandTimeout = 10000;
-            // ChangeDatabase is also outside the try: an unknown database name throws to the
-            // caller instead of returning false.
-            command.Connection.ChangeDatabase( sNameDB);
             try
             {
+                command.Connection.ChangeDatabase( sNameDB);
                 int countBatch = 0;
 
                 foreach (string commandString in commandStrings)

@@ -266,10 +266,11 @@ namespace InstallMSSQLandDB
                 return;
 
             string sMess = "";
-            sqlConn = conn;
-            connectionString = sConn;
             if (oSqlComm.CheckRoleUser(conn, ref sMess))
             {
+                // Подключение сохраняется только для входа с ролью sysadmin
+                sqlConn = conn;
+                connectionString = sConn;
                 btnInstall.Enabled = true;
                 WriteLog(String.Format("Подключение к серверу {0} выполнено.", sServer));
             }

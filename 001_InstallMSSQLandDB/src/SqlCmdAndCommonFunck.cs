@@ -510,10 +510,11 @@ namespace InstallMSSQLandDB
 						if (MessageBox.Show(sMess, "Вопрос", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.No)
 							continue;
 					}
-					if (ExecuteSql("master", "DROP DATABASE [" + sNameDB.Trim().Replace("]", "]]") + "]", sqlConn, ref sFuncResult))
+					string sErrMess = "";
+					if (ExecuteSql("master", "DROP DATABASE [" + sNameDB.Trim().Replace("]", "]]") + "]", sqlConn, ref sErrMess))
 						sFuncResult = sFuncResult + "база данных :" + sNameDB + " удалена." + "\r\n";
 					else
-						sFuncResult = sFuncResult + "ошибка удаления базы данных :" + sNameDB + "." + "\r\n";
+						sFuncResult = sFuncResult + sErrMess + "\r\n" + "ошибка удаления базы данных :" + sNameDB + "." + "\r\n";
 				}
 			}
 			if (sFuncResult.Length > 0)

@@ -115,6 +115,9 @@ namespace Tests
             ParserXml parser = Settings("L1", "NameDB=\"TEST_LINK\" Users=\"link_user\" psw=\"Link_2026\" shablonScr=\"L1\" PathScr=\"\"");
             Assert.True(new CreateUserSQL().CreateAndLinkPrincipal(parser, Conn()));
             Assert.Equal("link_user;", UsersOf("TEST_LINK"));
+            // The check query runs in the database it is given.
+            string sMess = "";
+            Assert.True(oSqlComm.ExecuteSqlQuery("TEST_LINK", "SELECT name FROM sys.database_principals WHERE name = 'link_user'", Conn(), ref sMess), sMess);
             // The login works with the settings' password.
             SqlConnection conn = null;
             string sConn = "";
@@ -178,6 +181,8 @@ namespace Tests
             string sMsg = "";
             Assert.True(oSqlComm.RenameDB("REN_OLD", "REN_NEW", Conn(), ref sMsg), sMsg);
             Assert.Equal("База данных REN_OLD переименована в БД REN_NEW!", sMsg);
+            // A script ending with a GO line: nothing is sent after it.
+            Assert.True(oSqlComm.ExecuteListSql("REN_NEW", "CREATE TABLE go_t (id int)\r\nGO\r\n", Conn(), ref sMsg), sMsg);
             Assert.True(oSqlComm.CheckDB("REN_NEW", Conn()));
             Assert.False(oSqlComm.CheckDB("REN_OLD", Conn()));
             Assert.False(oSqlComm.RenameDB("REN_OLD", "REN_X", Conn(), ref sMsg));
@@ -196,6 +201,7 @@ namespace Tests
             CreateDatabase("DEL_A");
             CreateDatabase("DEL_B");
             fx.Scalar("CREATE LOGIN [keep_user] WITH PASSWORD = N'Keep_2026'");
+            fx.Scalar("CREATE LOGIN [TOP] WITH PASSWORD = N'Top_2026'");   // a part of a product login's name
             CreateUserSQL crtUsr = new CreateUserSQL();
             string sErr = "", sList = "", sMess = "";
             Assert.True(crtUsr.CreateUsers("DEL_A", Conn(), ref sErr), sErr);
@@ -226,6 +232,7 @@ namespace Tests
             Assert.True(oSqlComm.GetListUsers(Conn(), ref sList, ref sMess), sMess);
             Assert.DoesNotContain("BP_", sList);
             Assert.Contains("keep_user;", sList);
+            Assert.Contains("TOP", sList.Split(';'));
         }
 
         [Fact]

@@ -64,9 +64,10 @@ namespace Tests
             Assert.Equal("0011", sVer);
             Assert.Equal(date, dtDB);
 
-            // A .sql file without a number prefix is not a numbered script.
+            // A .sql file without a number prefix is not a numbered script and is skipped.
             File.WriteAllText(Path.Combine(dir, "notes.sql"), "");
-            Assert.Throws<FormatException>(() => scripts.GetDataLastFileScrip(out sVer, out dtDB));
+            scripts.GetDataLastFileScrip(out sVer, out dtDB);
+            Assert.Equal("0011", sVer);
         }
 
         [Fact]

@@ -113,9 +113,10 @@ namespace InstallMSSQLandDB
                 string[] fileNameSplited = filename.Split('-');
 
                 string sDir = fileNameSplited[0];
-                // No pattern filter here: any .sql file without a numeric prefix makes
-                // Convert.ToInt32 throw.
-                Int32 num = Convert.ToInt32(sDir);
+                // A .sql file without a numeric prefix is not a numbered script and is skipped.
+                Int32 num;
+                if (!Int32.TryParse(sDir, out num))
+                    continue;
                 dict.Add(file, num);
             }
 

@@ -261,10 +261,8 @@ namespace InstallMSSQLandDB
                 string[] sUsers = sVr.Split(';');
                 foreach (var su in sUsers)
                 {
-                    // This is a substring test on the joined list, so a login whose name is part
-                    // of one of the three, such as "BP_TOP" inside the list or "TOP", also matches
-                    // and is dropped.
-                    if (sBaseList.IndexOf(su) > -1)
+                    // Only a whole name of the list matches, so a login such as "TOP" is kept.
+                    if ((";" + sBaseList).IndexOf(";" + su + ";") > -1)
                     {
                         // The ] is doubled so the name stays inside the bracketed identifier.
                         if (oSqlComm.ExecuteSql("master", "DROP LOGIN [" + su.Replace("]", "]]") + "]", sqlConn, ref sMess))

@@ -29,7 +29,7 @@ namespace InstallMSSQLandDB
         public string[] ReadLog()
         {
             if (File.Exists(sNameFile))
-                return File.ReadAllLines(sNameFile);
+                return File.ReadAllLines(sNameFile, Encoding.Default);
             else
             {
                 string[] rez = new string[0];
@@ -40,7 +40,7 @@ namespace InstallMSSQLandDB
         public string ReadStrLog()
         {
             if (File.Exists(sNameFile))
-                return File.ReadAllText(sNameFile);
+                return File.ReadAllText(sNameFile, Encoding.Default);
             else
             {
                 string rez = "";

@@ -199,6 +199,9 @@ namespace InstallMSSQLandDB
 
 				foreach (string b in split)
 				{
+					// Пустой фрагмент (например, после последнего GO) не отправляется
+					if (!_NonWhiteRegex.IsMatch(b))
+						continue;
 					sCmdText = b;
 					sqlCommand.CommandText = b;
 					sqlCommand.ExecuteNonQuery();
@@ -228,6 +231,7 @@ namespace InstallMSSQLandDB
 			try
 			{
 				sqlCommand.Connection.Open();
+				sqlCommand.Connection.ChangeDatabase(databaseName);
 				rdrSelect = sqlCommand.ExecuteReader();
 				while (rdrSelect.Read())
 				{

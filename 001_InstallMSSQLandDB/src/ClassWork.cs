@@ -103,9 +103,9 @@ namespace InstallMSSQLandDB
              SqlCommand Command = sqlConn.CreateCommand();
              Command.Connection = sqlConn;
              Command.CommandTimeout = 10000;
-              Command.Connection.ChangeDatabase(sNameDB);
               try
               {
+                Command.Connection.ChangeDatabase(sNameDB);
                 int pos = 0;
                 int rec = nonEmptyStatements.Length;
                 string sText = string.Format("БД - {0}:  Скрипт :{1} -{2}-", sNameDB, sName, rec);

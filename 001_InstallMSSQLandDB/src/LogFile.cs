@@ -86,16 +86,21 @@ namespace InstallMSSQLandDB
             // restores the normal buttons.
             MessageBoxManager.Cancel = "Подробности";
             MessageBoxManager.Register();
-            DialogResult dr = MessageBox.Show(sMess, "Сообщение", MessageBoxButtons.OKCancel);
-            if (dr == DialogResult.Cancel)
+            try
             {
-                // snameLogger must exist when details are asked for, because ReadAllText throws on
-                // a missing file.
-                MessBox mB = new MessBox("Журнал создания БД", File.ReadAllText(snameLogger), false);
-                mB.ShowDialog();
+                DialogResult dr = MessageBox.Show(sMess, "Сообщение", MessageBoxButtons.OKCancel);
+                if (dr == DialogResult.Cancel)
+                {
+                    // snameLogger must exist when details are asked for, because ReadAllText throws on
+                    // a missing file.
+                    MessBox mB = new MessBox("Журнал создания БД", File.ReadAllText(snameLogger), false);
+                    mB.ShowDialog();
+                }
             }
-
-            MessageBoxManager.Unregister();
+            finally
+            {
+                MessageBoxManager.Unregister();
+            }
 
             return rs;
 

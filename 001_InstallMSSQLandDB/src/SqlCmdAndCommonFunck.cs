@@ -768,11 +768,11 @@ namespace InstallMSSQLandDB
 				string sExec;
 				foreach (string sUserName in sListUsers)
 				{
-					if (sPropUser.IndexOf(sUserName) == -1)
+					if ((" " + sPropUser + " ").IndexOf(" " + sUserName + " ") == -1)
 					{
 						string sSafeName = sUserName.Replace("'", "''");
 						sExec = string.Format("exec sp_adduser '{0}','{1}','db_owner'", sSafeName, sSafeName);
-						bRes = ExecuteListSql(sNameDB, sExec, sqlConn, ref sMess);
+						bRes = ExecuteListSql(sNameDB, sExec, sqlConn, ref sMess) && bRes;
 					}
 				}
 			}

@@ -320,15 +320,16 @@ namespace Tests
             using (SqlConnection other = new SqlConnection(fx.ConnectionString("FOIS_WHO", "who_user", "Who_2026") + ";Pooling=false"))
             {
                 other.Open();
-                Scripts(p, "WHO", "FOIS_WHO").Update();
+                Assert.False(Scripts(p, "WHO", "FOIS_WHO").Update());
                 Assert.Contains("FAIL " + check + "База данных в данный момент используется! Список активных подключений к базе данных (1): who_user", events);
+                Assert.False(TableExists("who_t", "FOIS_WHO"));   // no script runs on a busy database
             }
 
             // The server ends the session once it sees the connection close.
             for (int i = 0; i < 50 && Int("SELECT COUNT(*) FROM sys.sysprocesses WHERE loginame = 'who_user'", "master") > 0; i++)
                 System.Threading.Thread.Sleep(100);
             events.Clear();
-            Scripts(p, "WHO", "FOIS_WHO").Update();
+            Assert.True(Scripts(p, "WHO", "FOIS_WHO").Update(), Events());
             Assert.True(events.Contains("OK " + check), Events());
             Assert.DoesNotContain(events, e => e.Contains("используется"));
         }

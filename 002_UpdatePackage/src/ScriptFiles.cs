@@ -552,7 +552,7 @@ namespace UpdatePackage
             }
 
             //Подготовка базы данных к обновлению
-            prepareDatabases();
+            if (!prepareDatabases()) return false;
 
             //Таймер
             Stopwatch sw = new Stopwatch();

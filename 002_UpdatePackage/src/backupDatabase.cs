@@ -99,6 +99,9 @@ namespace UpdatePackage
         SQL_ERRORS.Add("<SmoException Microsoft.SqlServer.Management.Smo.Backup.Initialize=True>");
         SQL_ERRORS.Add(e.Message);
         SQL_ERRORS.Add("</SmoException>");
+        // Ошибка сервера (в том числе отказ перезаписать неистекший набор) приходит во вложенных исключениях
+        for (Exception inner = e.InnerException; inner != null; inner = inner.InnerException)
+          ServerMessagesEvent.Add(inner.Message);
       }      
 
       // Success is recognised only by English or Russian message text, so a server in another

@@ -59,9 +59,9 @@ namespace Microsoft.SqlServer.Management.Smo
         public event ServerMessageEventHandler Complete;
 
         /// <summary>
-        /// Sends BACKUP DATABASE with the options set; each server message is raised as
-        /// Information, Complete follows a success, and a server error, one at the open too, is raised
-        /// as Information, then thrown as SmoException.
+        /// Sends BACKUP DATABASE with the options set; each informational server message is raised
+        /// as Information, Complete follows a success, and a server error, one at the open too, is
+        /// thrown as SmoException holding the SqlException, as ADO.NET raises no InfoMessage for errors.
         /// </summary>
         public void SqlBackup(Server srv)
         {
@@ -84,7 +84,6 @@ namespace Microsoft.SqlServer.Management.Smo
             }
             catch (SqlException ex)
             {
-                Raise(Information, ex.Errors);
                 throw new SmoException("Backup failed for Server '" + connection.DataSource + "'.", ex);
             }
             finally

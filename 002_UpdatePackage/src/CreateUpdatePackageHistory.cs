@@ -84,93 +84,98 @@ namespace UpdatePackage
 
                 return false;
             }
-            // The procedure is expected to return at most one row. If it returns several, each
-            // field is overwritten, so the last row wins.
-            SqlDataReader _SqlDataReader = _SqlCommand.ExecuteReader();
-
-            while (_SqlDataReader.Read())
+            try
             {
-                // Each column is copied only when it is not NULL, so a NULL keeps whatever value
-                // the field had before.
-                if (_SqlDataReader["LastPackageCreate_DATETIME"] != DBNull.Value)
-                    Create_DATETIME = Convert.ToDateTime(_SqlDataReader["LastPackageCreate_DATETIME"]);
+                // The procedure is expected to return at most one row. If it returns several, each
+                // field is overwritten, so the last row wins.
+                SqlDataReader _SqlDataReader = _SqlCommand.ExecuteReader();
 
-                if (_SqlDataReader["DatabaseVersion"] != DBNull.Value)
-                    PackageInfo.DatabaseInfo.VersionNumber = _SqlDataReader["DatabaseVersion"].ToString();
-
-                if (_SqlDataReader["DatabaseVersionDateTime"] != DBNull.Value)
-                    PackageInfo.DatabaseInfo.VersionDateTime = Convert.ToDateTime(_SqlDataReader["DatabaseVersionDateTime"]);
-
-
-                if (_SqlDataReader["DatabaseLastSelectedFolder"] != DBNull.Value)
+                while (_SqlDataReader.Read())
                 {
-                    string folder = _SqlDataReader["DatabaseLastSelectedFolder"].ToString();
-                    // A saved folder is used only if it still exists. A path that was deleted or
-                    // moved leaves the folder fields unchanged, so the user has to choose it
-                    // again.
-                    if (!string.IsNullOrEmpty(folder) && Directory.Exists(folder))
-                    {
-                        // DirectoryInfo gives the short name and the full path. For example,
-                        // C:\Build\Db gives Name "Db" and FullName "C:\Build\Db".
-                        DirectoryInfo dir = new DirectoryInfo(folder);
+                    // Each column is copied only when it is not NULL, so a NULL keeps whatever value
+                    // the field had before.
+                    if (_SqlDataReader["LastPackageCreate_DATETIME"] != DBNull.Value)
+                        Create_DATETIME = Convert.ToDateTime(_SqlDataReader["LastPackageCreate_DATETIME"]);
 
-                        PackageInfo.DatabaseInfo.FolderName = dir.Name;
-                        PackageInfo.DatabaseInfo.FullFolderName = dir.FullName;
+                    if (_SqlDataReader["DatabaseVersion"] != DBNull.Value)
+                        PackageInfo.DatabaseInfo.VersionNumber = _SqlDataReader["DatabaseVersion"].ToString();
+
+                    if (_SqlDataReader["DatabaseVersionDateTime"] != DBNull.Value)
+                        PackageInfo.DatabaseInfo.VersionDateTime = Convert.ToDateTime(_SqlDataReader["DatabaseVersionDateTime"]);
+
+
+                    if (_SqlDataReader["DatabaseLastSelectedFolder"] != DBNull.Value)
+                    {
+                        string folder = _SqlDataReader["DatabaseLastSelectedFolder"].ToString();
+                        // A saved folder is used only if it still exists. A path that was deleted or
+                        // moved leaves the folder fields unchanged, so the user has to choose it
+                        // again.
+                        if (!string.IsNullOrEmpty(folder) && Directory.Exists(folder))
+                        {
+                            // DirectoryInfo gives the short name and the full path. For example,
+                            // C:\Build\Db gives Name "Db" and FullName "C:\Build\Db".
+                            DirectoryInfo dir = new DirectoryInfo(folder);
+
+                            PackageInfo.DatabaseInfo.FolderName = dir.Name;
+                            PackageInfo.DatabaseInfo.FullFolderName = dir.FullName;
+                        }
                     }
+
+
+                    if (_SqlDataReader["SoftwareVersion"] != DBNull.Value)
+                        PackageInfo.SoftwareInfo.VersionNumber = _SqlDataReader["SoftwareVersion"].ToString();
+
+                    if (_SqlDataReader["SoftwareVersionDateTime"] != DBNull.Value)
+                        PackageInfo.SoftwareInfo.VersionDateTime = Convert.ToDateTime(_SqlDataReader["SoftwareVersionDateTime"]);
+
+                    if (_SqlDataReader["SoftwareLastSelectedFolder"] != DBNull.Value)
+                    {
+                        string folder = _SqlDataReader["SoftwareLastSelectedFolder"].ToString();
+                        if (!string.IsNullOrEmpty(folder) && Directory.Exists(folder))
+                        {
+                            DirectoryInfo dir = new DirectoryInfo(folder);
+
+                            PackageInfo.SoftwareInfo.FolderName = dir.Name;
+                            PackageInfo.SoftwareInfo.FullFolderName = dir.FullName;
+                        }
+                    }
+
+                    if (_SqlDataReader["CollectionComponentsLastSelectedFolder"] != DBNull.Value)
+                    {
+                        string folder = _SqlDataReader["CollectionComponentsLastSelectedFolder"].ToString();
+                        if (!string.IsNullOrEmpty(folder) && Directory.Exists(folder))
+                        {
+                            DirectoryInfo dir = new DirectoryInfo(folder);
+
+                            PackageInfo.ComponentsInfo.FolderName = dir.Name;
+                            PackageInfo.ComponentsInfo.FullFolderName = dir.FullName;
+                        }
+                    }
+
+
+                    if (_SqlDataReader["LicenseLastSelectedFolder"] != DBNull.Value)
+                    {
+                        string folder = _SqlDataReader["LicenseLastSelectedFolder"].ToString();
+                        if (!string.IsNullOrEmpty(folder) && Directory.Exists(folder))
+                        {
+                            DirectoryInfo dir = new DirectoryInfo(folder);
+
+                            PackageInfo.LicenseInfo.FolderName = dir.Name;
+                            PackageInfo.LicenseInfo.FullFolderName = dir.FullName;
+                        }
+                    }
+
+                    if (_SqlDataReader["SavePackageSelectedFolder"] != DBNull.Value)
+                        SavePackageFileFullName = _SqlDataReader["SavePackageSelectedFolder"].ToString();
                 }
 
-
-                if (_SqlDataReader["SoftwareVersion"] != DBNull.Value)
-                    PackageInfo.SoftwareInfo.VersionNumber = _SqlDataReader["SoftwareVersion"].ToString();
-
-                if (_SqlDataReader["SoftwareVersionDateTime"] != DBNull.Value)
-                    PackageInfo.SoftwareInfo.VersionDateTime = Convert.ToDateTime(_SqlDataReader["SoftwareVersionDateTime"]);
-
-                if (_SqlDataReader["SoftwareLastSelectedFolder"] != DBNull.Value)
-                {
-                    string folder = _SqlDataReader["SoftwareLastSelectedFolder"].ToString();
-                    if (!string.IsNullOrEmpty(folder) && Directory.Exists(folder))
-                    {
-                        DirectoryInfo dir = new DirectoryInfo(folder);
-
-                        PackageInfo.SoftwareInfo.FolderName = dir.Name;
-                        PackageInfo.SoftwareInfo.FullFolderName = dir.FullName;
-                    }
-                }
-
-                if (_SqlDataReader["CollectionComponentsLastSelectedFolder"] != DBNull.Value)
-                {
-                    string folder = _SqlDataReader["CollectionComponentsLastSelectedFolder"].ToString();
-                    if (!string.IsNullOrEmpty(folder) && Directory.Exists(folder))
-                    {
-                        DirectoryInfo dir = new DirectoryInfo(folder);
-
-                        PackageInfo.ComponentsInfo.FolderName = dir.Name;
-                        PackageInfo.ComponentsInfo.FullFolderName = dir.FullName;
-                    }
-                }
-
-
-                if (_SqlDataReader["LicenseLastSelectedFolder"] != DBNull.Value)
-                {
-                    string folder = _SqlDataReader["LicenseLastSelectedFolder"].ToString();
-                    if (!string.IsNullOrEmpty(folder) && Directory.Exists(folder))
-                    {
-                        DirectoryInfo dir = new DirectoryInfo(folder);
-
-                        PackageInfo.LicenseInfo.FolderName = dir.Name;
-                        PackageInfo.LicenseInfo.FullFolderName = dir.FullName;
-                    }
-                }
-
-                if (_SqlDataReader["SavePackageSelectedFolder"] != DBNull.Value)
-                    SavePackageFileFullName = _SqlDataReader["SavePackageSelectedFolder"].ToString();
+                _SqlDataReader.Close();
             }
-
-            // The reader is closed before the connection. These calls are not reached if reading
-            // throws, so the connection is then left open.
-            _SqlDataReader.Close();
-            _SqlConnection.Close();
+            finally
+            {
+                // The connection is closed even when reading throws; closing it closes the reader too.
+                _SqlConnection.Close();
+            }
 
             // A row counts as found only with a creation time and both version numbers. Folder
             // columns alone do not make it true.
@@ -271,9 +276,15 @@ namespace UpdatePackage
             // A new package is always saved with the quality type found by get_QualityTypeID.
             _SqlCommand.Parameters["@UpdatePackageQualityTypes"].Value = get_QualityTypeID();
 
-            _SqlConnection.Open();
-            _SqlCommand.ExecuteNonQuery();
-            _SqlConnection.Close();
+            try
+            {
+                _SqlConnection.Open();
+                _SqlCommand.ExecuteNonQuery();
+            }
+            finally
+            {
+                _SqlConnection.Close();
+            }
         }
 
         /// <summary>
@@ -287,35 +298,40 @@ namespace UpdatePackage
             // ID is kept.
             SqlCommand _SqlCommand = new SqlCommand(@"SELECT ID FROM UpdatePackageQualityTypes WHERE UPPER(Text) = UPPER('Тестируется') ORDER BY ID", _SqlConnection);
             _SqlCommand.CommandType = CommandType.Text;
-            _SqlCommand.Connection.Open();
-            SqlDataReader _SqlDataReader = _SqlCommand.ExecuteReader();
-
             int UpdatePackageQualityTypes_ID = -1;
             int recordCount = 0;
-
-            if (_SqlDataReader.HasRows)
+            try
             {
-                while (_SqlDataReader.Read())
+                _SqlCommand.Connection.Open();
+                SqlDataReader _SqlDataReader = _SqlCommand.ExecuteReader();
+
+                if (_SqlDataReader.HasRows)
                 {
-                    recordCount++;
-                    if (_SqlDataReader["ID"] != DBNull.Value)
+                    while (_SqlDataReader.Read())
                     {
-                        try
+                        recordCount++;
+                        if (_SqlDataReader["ID"] != DBNull.Value)
                         {
-                            // An ID that cannot be converted ends the loop, and the value from an
-                            // earlier row, if any, is kept.
-                            UpdatePackageQualityTypes_ID = Convert.ToInt32(_SqlDataReader["ID"]);
-                        }
-                        catch
-                        {
-                            break;
+                            try
+                            {
+                                // An ID that cannot be converted ends the loop, and the value from an
+                                // earlier row, if any, is kept.
+                                UpdatePackageQualityTypes_ID = Convert.ToInt32(_SqlDataReader["ID"]);
+                            }
+                            catch
+                            {
+                                break;
+                            }
                         }
                     }
                 }
-            }
 
-            _SqlDataReader.Close();
-            _SqlCommand.Connection.Close();
+                _SqlDataReader.Close();
+            }
+            finally
+            {
+                _SqlCommand.Connection.Close();
+            }
 
             // -1 marks that no ID was read. The fallback of 1 takes for granted that a row with ID
             // 1 exists.

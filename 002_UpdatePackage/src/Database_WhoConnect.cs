@@ -114,14 +114,20 @@ namespace UpdatePackage
             // returned.
             if (DBUsersAccessesReader != null)
             {
-                while (DBUsersAccessesReader.Read())
+                try
                 {
-                    DB_loginnames.Add(DBUsersAccessesReader["loginame"].ToString());
+                    while (DBUsersAccessesReader.Read())
+                    {
+                        DB_loginnames.Add(DBUsersAccessesReader["loginame"].ToString());
+                    }
                 }
-                // The reader is closed before its connection, and both only after every row has
-                // been read.
-                DBUsersAccessesReader.Close();
-                sqlExt.SqlConnection_Close(DBGetUsersAccessesCmd.Connection);
+                finally
+                {
+                    // The reader is closed before its connection, after every row has been read
+                    // or when reading throws.
+                    DBUsersAccessesReader.Close();
+                    sqlExt.SqlConnection_Close(DBGetUsersAccessesCmd.Connection);
+                }
 
                 return true;
             }

@@ -15,16 +15,13 @@ namespace UpdatePackage
 
             try
             {
-                FileStream fs = new FileStream(FileFullName, FileMode.Open, FileAccess.Read);
-                BinaryReader br = new BinaryReader(fs);
-                // Convert.ToInt32 throws for files over 2 GB; the catch turns that into null, as
-                // it does for a file that vanishes or is locked after the existence check.
-                byte[] uploadBuff = br.ReadBytes(Convert.ToInt32(fs.Length));
-
-                br.Close();
-                fs.Close();
-
-                return uploadBuff;
+                using (FileStream fs = new FileStream(FileFullName, FileMode.Open, FileAccess.Read))
+                using (BinaryReader br = new BinaryReader(fs))
+                {
+                    // Convert.ToInt32 throws for files over 2 GB; the catch turns that into null, as
+                    // it does for a file that vanishes or is locked after the existence check.
+                    return br.ReadBytes(Convert.ToInt32(fs.Length));
+                }
             }
             catch
             {

@@ -53,106 +53,112 @@ namespace UpdatePackage
 
             // One connection serves all three readers in turn, so each reader must be closed
             // before the next one executes.
-            conn.Open();
-
-            SqlDataReader sd_IgnoreFolders = Command_IgnoreFolders.ExecuteReader();
-            while (sd_IgnoreFolders.Read())
+            try
             {
-                object obj = null;
-                string Str = String.Empty;
+                conn.Open();
 
-                obj = sd_IgnoreFolders["FolderName"];
+                SqlDataReader sd_IgnoreFolders = Command_IgnoreFolders.ExecuteReader();
+                while (sd_IgnoreFolders.Read())
+                {
+                    object obj = null;
+                    string Str = String.Empty;
 
-                // A SQL NULL arrives as DBNull, not null, and DBNull.ToString() gives an empty
-                // string that the next checks drop.
-                if (obj == null)
-                {
-                    continue;
-                }
-                try { Str = obj.ToString(); }
-                catch
-                {
-                    continue;
-                }
+                    obj = sd_IgnoreFolders["FolderName"];
 
-                if (String.IsNullOrEmpty(Str))
-                {
-                    continue;
-                }
-                // Whitespace-only names are dropped; kept names are stored untrimmed, and the
-                // checks below trim and strip spaces at compare time.
-                if (Str.Trim().Length == 0)
-                {
-                    continue;
-                }
+                    // A SQL NULL arrives as DBNull, not null, and DBNull.ToString() gives an empty
+                    // string that the next checks drop.
+                    if (obj == null)
+                    {
+                        continue;
+                    }
+                    try { Str = obj.ToString(); }
+                    catch
+                    {
+                        continue;
+                    }
 
-                IgnoreFolders.Add(Str);
+                    if (String.IsNullOrEmpty(Str))
+                    {
+                        continue;
+                    }
+                    // Whitespace-only names are dropped; kept names are stored untrimmed, and the
+                    // checks below trim and strip spaces at compare time.
+                    if (Str.Trim().Length == 0)
+                    {
+                        continue;
+                    }
+
+                    IgnoreFolders.Add(Str);
+                }
+                sd_IgnoreFolders.Close();
+
+                SqlDataReader sd_IgnoreFiles = Command_IgnoreFiles.ExecuteReader();
+                while (sd_IgnoreFiles.Read())
+                {
+                    object obj = null;
+                    string Str = String.Empty;
+
+                    obj = sd_IgnoreFiles["FileName"];
+
+                    if (obj == null)
+                    {
+                        continue;
+                    }
+                    try { Str = obj.ToString(); }
+                    catch
+                    {
+                        continue;
+                    }
+
+                    if (String.IsNullOrEmpty(Str))
+                    {
+                        continue;
+                    }
+                    if (Str.Trim().Length == 0)
+                    {
+                        continue;
+                    }
+
+                    IgnoreFiles.Add(Str);
+                }
+                sd_IgnoreFiles.Close();
+
+                SqlDataReader sd_IgnoreExtension = Command_IgnoreExtension.ExecuteReader();
+                while (sd_IgnoreExtension.Read())
+                {
+                    object obj = null;
+                    string Str = String.Empty;
+
+                    obj = sd_IgnoreExtension["Extension"];
+
+                    if (obj == null)
+                    {
+                        continue;
+                    }
+                    try { Str = obj.ToString(); }
+                    catch
+                    {
+                        continue;
+                    }
+
+                    if (String.IsNullOrEmpty(Str))
+                    {
+                        continue;
+                    }
+                    if (Str.Trim().Length == 0)
+                    {
+                        continue;
+                    }
+
+                    IgnoreExtension.Add(Str);
+                }
+                sd_IgnoreExtension.Close();
             }
-            sd_IgnoreFolders.Close();
-
-            SqlDataReader sd_IgnoreFiles = Command_IgnoreFiles.ExecuteReader();
-            while (sd_IgnoreFiles.Read())
+            finally
             {
-                object obj = null;
-                string Str = String.Empty;
-
-                obj = sd_IgnoreFiles["FileName"];
-
-                if (obj == null)
-                {
-                    continue;
-                }
-                try { Str = obj.ToString(); }
-                catch
-                {
-                    continue;
-                }
-
-                if (String.IsNullOrEmpty(Str))
-                {
-                    continue;
-                }
-                if (Str.Trim().Length == 0)
-                {
-                    continue;
-                }
-
-                IgnoreFiles.Add(Str);
+                // Closing the connection also closes a reader left open by a failed read.
+                conn.Close();
             }
-            sd_IgnoreFiles.Close();
-
-            SqlDataReader sd_IgnoreExtension = Command_IgnoreExtension.ExecuteReader();
-            while (sd_IgnoreExtension.Read())
-            {
-                object obj = null;
-                string Str = String.Empty;
-
-                obj = sd_IgnoreExtension["Extension"];
-
-                if (obj == null)
-                {
-                    continue;
-                }
-                try { Str = obj.ToString(); }
-                catch
-                {
-                    continue;
-                }
-
-                if (String.IsNullOrEmpty(Str))
-                {
-                    continue;
-                }
-                if (Str.Trim().Length == 0)
-                {
-                    continue;
-                }
-
-                IgnoreExtension.Add(Str);
-            }
-            sd_IgnoreExtension.Close();
-
-            conn.Close();
 
             // The sort is ordinal-agnostic default culture ordering and matters only for display;
             // the lookups below scan linearly.

@@ -829,8 +829,16 @@ namespace UpdatePackage
                                         {
                                             if (string.IsNullOrEmpty(xmlNode_ScriptsFiles.Attributes["Number"].Value) == false)
                                             {
-                                                scriptFileInfo.Number = Convert.ToInt32(xmlNode_ScriptsFiles.Attributes["Number"].Value);
-                                                if (this.ReportOnlyError == false) this.OnPackageInfoEvent(operationName, "дочерний элемент " + count_ScriptsFiles.ToString() + ". загружено значение обязательного параметра <Number> из дочернего раздела <ScriptFile> подраздела <ScriptFiles> раздела <Database>: " + scriptFileInfo.Number, true, sw_Params.Elapsed);
+                                                try
+                                                {
+                                                    scriptFileInfo.Number = Convert.ToInt32(xmlNode_ScriptsFiles.Attributes["Number"].Value);
+                                                    if (this.ReportOnlyError == false) this.OnPackageInfoEvent(operationName, "дочерний элемент " + count_ScriptsFiles.ToString() + ". загружено значение обязательного параметра <Number> из дочернего раздела <ScriptFile> подраздела <ScriptFiles> раздела <Database>: " + scriptFileInfo.Number, true, sw_Params.Elapsed);
+                                                }
+                                                catch (Exception e)
+                                                {
+                                                    sw_Params.Stop();
+                                                    this.OnPackageInfoEvent(operationName, "дочерний элемент " + count_ScriptsFiles.ToString() + ". ошибка конвертации в Int значения параметра <Number> в дочернем разделе <ScriptFile> подраздела <ScriptFiles> раздела <Database>: " + e.Message, false, sw_Params.Elapsed); return false;
+                                                }
                                             }
                                             else
                                             {

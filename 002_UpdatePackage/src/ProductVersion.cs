@@ -26,8 +26,10 @@ namespace UpdatePackage
         private void set_productVersionProperty(String ProgramFullFolderName, String ProgramFileFullName)
         {
             // The file name is used as a search pattern, so wildcards are allowed, but anything
-            // other than exactly one match leaves the version empty.
-            string[] fileList = Directory.GetFiles(ProgramFullFolderName, ProgramFileFullName, SearchOption.TopDirectoryOnly);
+            // other than exactly one match, or a folder that cannot be read, leaves the version empty.
+            string[] fileList;
+            try { fileList = Directory.GetFiles(ProgramFullFolderName, ProgramFileFullName, SearchOption.TopDirectoryOnly); }
+            catch (Exception) { return; }
             if (fileList.Length != 1) return;
 
             FileVersionInfo info = FileVersionInfo.GetVersionInfo(fileList[0]);

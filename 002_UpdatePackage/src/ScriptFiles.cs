@@ -596,9 +596,13 @@ namespace UpdatePackage
                 {
                     sw4.Stop();
                     OnDatabaseEvent(operationName, "Ошибка извлечения скрипта из файла " + MsgExtFunc.GetInBrackets(scriptFile.FullName), false, sw4.Elapsed);
-                    // A script whose file is missing or empty is reported as an error and then
-                    // skipped. It does not cause a rollback.
-                    continue;
+                    // A script whose file is missing or empty rolls back the whole run, as a
+                    // failing script does.
+                    server.ConnectionContext.RollBackTransaction();
+                    sqlExt.SqlConnection_Close(upd_sqlConnection);
+                    sw.Stop();
+                    OnDatabaseEvent(operationName, "", false, sw.Elapsed);
+                    return false;
                 }
 
                 //Список
@@ -676,7 +680,7 @@ namespace UpdatePackage
                         server.ConnectionContext.ExecuteNonQuery(DB2work_sql);
 
                         //Запись в таблицу о выполнении скрипта
-                        insert_DB_UpdateHistory_sql = String.Format("SET DATEFORMAT DMY INSERT INTO [dbo].[DB_UpdateHistory] (ScriptFileName, ScriptFileLastWriteTime, ScriptNumber, ScriptType, ScriptForDatabase, USER_MODIFY) VALUES ('{0}', '{1}', '{2}', '{3}', '{4}', {5})", scriptFile.Name.Replace("'", "''"), scriptFile.LastWriteTime, scriptFile.Number, scriptFile.Type.Replace("'", "''"), scriptFile.ForDatabaseName.Replace("'", "''"), currentUserID);
+                        insert_DB_UpdateHistory_sql = String.Format("SET DATEFORMAT DMY INSERT INTO [dbo].[DB_UpdateHistory] (ScriptFileName, ScriptFileLastWriteTime, ScriptNumber, ScriptType, ScriptForDatabase, USER_MODIFY) VALUES ('{0}', '{1}', '{2}', '{3}', '{4}', {5})", scriptFile.Name.Replace("'", "''"), scriptFile.LastWriteTime.ToString("dd.MM.yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture), scriptFile.Number, scriptFile.Type.Replace("'", "''"), scriptFile.ForDatabaseName.Replace("'", "''"), currentUserID);
 
                         // The history row is written in the same transaction as the script. A
                         // later rollback removes both, so a rolled-back script will not be skipped
@@ -707,9 +711,9 @@ namespace UpdatePackage
                 sw4.Stop();
                 OnDatabaseEvent(operationName, "Выполнен скрипт " + MsgExtFunc.GetInBrackets(scriptFile.Name), true, sw4.Elapsed);
             }
-            // The commit is reached only when no ExecutionFailureException was raised. Scripts
-            // skipped because their file was empty, or because no database matched their key, do
-            // not block the commit.
+            // The commit is reached only when every script was read and no
+            // ExecutionFailureException was raised. Scripts skipped because no database matched
+            // their key do not block the commit.
             server.ConnectionContext.CommitTransaction();
             sqlExt.SqlConnection_Close(upd_sqlConnection);
             sw.Stop();
@@ -839,9 +843,9 @@ namespace UpdatePackage
             if (String.IsNullOrEmpty(FileFullName.Trim())) return null;
             if (!File.Exists(FileFullName)) return null;
             FileInfo fi = new FileInfo(FileFullName);
-            // The reader opened here is never closed, so the file handle stays open until the
-            // object is finalized.
-            string s = (fi.OpenText()).ReadToEnd();
+            string s;
+            using (StreamReader sr = fi.OpenText())
+                s = sr.ReadToEnd();
             if (String.IsNullOrEmpty(s)) return null;
             else return s;
         }
@@ -1048,9 +1052,7 @@ namespace UpdatePackage
             int getFileSuccessCount = 0;
             foreach (string file2get in file2get_List)
             {
-                // Reset also stops the stopwatch and it is never restarted, so the elapsed time
-                // reported for each file is zero.
-                sw2.Reset();
+                sw2.Restart();
                 //Процесс выгрузки одного файла
                 if (getFile(file2get, TargetFullFolderName))
                 {
@@ -1141,15 +1143,13 @@ namespace UpdatePackage
                 string TargetFullName = System.IO.Path.Combine(TargetFullFolderName, FileName);
                 try
                 {
-                    // If the write fails, the stream is not closed in the catch, so its handle
-                    // stays open until finalization.
-                    FileStream fs = new FileStream(TargetFullName, FileMode.Create, FileAccess.Write);
-                    BinaryWriter bw = new BinaryWriter(fs);
-                    bw.Write(outPathContent);
-                    bw.Flush();
-                    fs.Flush();
-                    bw.Close();
-                    fs.Close();
+                    using (FileStream fs = new FileStream(TargetFullName, FileMode.Create, FileAccess.Write))
+                    using (BinaryWriter bw = new BinaryWriter(fs))
+                    {
+                        bw.Write(outPathContent);
+                        bw.Flush();
+                        fs.Flush();
+                    }
                 }
                 catch
                 {

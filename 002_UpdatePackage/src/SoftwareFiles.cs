@@ -925,6 +925,8 @@ namespace UpdatePackage
             catch (Exception ex)
             {
                 OnSoftwareEvent(operationName, "Не удалось записать в файл <" + DestFileFullName + ">:\n" + ex.Message, false, stopwatch.Elapsed);
+                // The file is closed; a second error while closing it is not reported again.
+                try { fileStream.Close(); } catch { }
                 return false;
             }
 
@@ -937,6 +939,7 @@ namespace UpdatePackage
             catch (Exception ex)
             {
                 OnSoftwareEvent(operationName, "Не удалось сохранить файл <" + DestFileFullName + ">:\n" + ex.Message, false, stopwatch.Elapsed);
+                try { fileStream.Close(); } catch { }
                 return false;
             }
             try
@@ -946,6 +949,7 @@ namespace UpdatePackage
             catch (Exception ex)
             {
                 OnSoftwareEvent(operationName, "Не удалось сохранить файл <" + DestFileFullName + ">:\n" + ex.Message, false, stopwatch.Elapsed);
+                try { fileStream.Close(); } catch { }
                 return false;
             }
 

@@ -214,6 +214,12 @@ namespace Tests
             Assert.Contains("OK Загрузка файлов скриптов: Не требуется", events);
             Assert.Equal(2, Int("SELECT COUNT(*) FROM ScriptFiles WHERE IS_DELETED = 0"));
             Assert.False(Scripts(p3).download(""));
+
+            // A server that refuses the login: reported, not thrown.
+            ScriptFiles refused = Scripts(p1);
+            refused.UPDATE_SqlConnectionStringBuilder = new SqlConnectionStringBuilder(fx.ConnectionString(UpdateDb, "sa", "wrong")) { ConnectRetryCount = 0 };
+            Assert.False(refused.Upload());
+            Assert.Contains(events, e => e.StartsWith("FAIL Подключение к источнику данных.") && e.Contains("Login failed"));
         }
 
         // ---- scripts applied to the chosen databases ----

@@ -317,6 +317,7 @@ namespace UpdatePackage
             //Выборка и загрузка
             //Создание команды к базе с транзакцией
             SqlCommand sqlCommand = sqlExt.CreateSqlCommand_WithTransaction(CommandType.StoredProcedure, @"SP_uploadScriptFile");
+            if (sqlCommand == null) return false;
             sqlCommand.Parameters.Add("@FileName", SqlDbType.VarChar, -1);
             sqlCommand.Parameters.Add("@FileLastWriteTime", SqlDbType.DateTime);
             sqlCommand.Parameters.Add("@FileLength", SqlDbType.BigInt);
@@ -431,6 +432,7 @@ namespace UpdatePackage
             // Deletion is a soft delete: the IS_DELETED flag is set. The IS_DELETED = 0 condition
             // makes repeating it on a row that is already deleted a no-op.
             SqlCommand sqlCommand = sqlExt.CreateSqlCommand_WithTransaction(CommandType.Text, "UPDATE ScriptFiles SET IS_DELETED = 1 WHERE IS_DELETED = 0 AND FileName = @FileName");
+            if (sqlCommand == null) return false;
             sqlCommand.Parameters.Add("@FileName", SqlDbType.VarChar, -1);
 
             //Цикл удаления

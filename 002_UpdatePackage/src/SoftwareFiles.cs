@@ -258,6 +258,7 @@ namespace UpdatePackage
         private bool backupFiles()
         {
             SqlCommand cmd = sqlExt.CreateSqlCommand_WithTransaction(CommandType.StoredProcedure, "SP_backupCurrentFiles");
+            if (cmd == null) return false;
 
             bool result = false;
             if (sqlExt.ExecuteNonQuery(cmd))
@@ -278,6 +279,7 @@ namespace UpdatePackage
         private bool excessFilesControl()
         {
             SqlCommand cmd = sqlExt.CreateSqlCommand_WithTransaction(CommandType.StoredProcedure, "SP_excessSoftwareFilesControl");
+            if (cmd == null) return false;
 
             bool result = false;
             if (sqlExt.ExecuteNonQuery(cmd))
@@ -298,6 +300,7 @@ namespace UpdatePackage
         private bool clearBeforeUpdate()
         {
             SqlCommand cmd = sqlExt.CreateSqlCommand_WithTransaction(CommandType.StoredProcedure, "SP_clearBeforeUpdate");
+            if (cmd == null) return false;
 
             bool result = false;
             if (sqlExt.ExecuteNonQuery(cmd))
@@ -402,6 +405,7 @@ namespace UpdatePackage
 
             // One transaction and one reusable parameter cover every folder in the batch.
             SqlCommand cmd = sqlExt.CreateSqlCommand_WithTransaction(CommandType.StoredProcedure, "SP_uploadFolder");
+            if (cmd == null) return false;
             cmd.Parameters.Add("@FolderName", SqlDbType.VarChar, -1);
 
             // отображение хода выполнения
@@ -473,6 +477,7 @@ namespace UpdatePackage
             int uploadFilesSuccess_Count = 0;
 
             SqlCommand cmd = sqlExt.CreateSqlCommand_WithTransaction(CommandType.StoredProcedure, "SP_uploadFile");
+            if (cmd == null) return false;
             cmd.Parameters.Add("@FileName", SqlDbType.VarChar, -1);
             cmd.Parameters.Add("@FileLastWriteTime", SqlDbType.DateTime);
             cmd.Parameters.Add("@FileLength", SqlDbType.BigInt);
@@ -637,6 +642,7 @@ namespace UpdatePackage
             int deleteFoldersSuccess_Count = 0;
 
             SqlCommand cmd = sqlExt.CreateSqlCommand_WithTransaction(CommandType.StoredProcedure, "SP_deleteFolder");
+            if (cmd == null) return false;
 
             cmd.Parameters.Add("@FolderName", SqlDbType.VarChar, -1);
 
@@ -705,6 +711,7 @@ namespace UpdatePackage
             int deleteFilesSuccess_Count = 0;
 
             SqlCommand cmd = sqlExt.CreateSqlCommand_WithTransaction(CommandType.StoredProcedure, "SP_deleteFile");
+            if (cmd == null) return false;
             if (!sqlExt.SqlConnection_Open(cmd.Connection)) return false;
 
             cmd.Parameters.Add("@FileName", SqlDbType.VarChar, -1);

@@ -31,8 +31,6 @@ namespace UpdatePackage
         {
             reportOnlyError = true;
 
-            reportOnlyError = true;
-
             sqlExt = new SQLExt();
             // Events raised by the SQLExt instance are passed on to handlers added through
             // SqlExt_RegisterEvent.

@@ -44,7 +44,6 @@ namespace UpdatePackage
         public Package()
         {
             ReportOnlyError = true;//по умолчанию
-            ReportOnlyError = true;//по умолчанию
             DatabaseInfo = new Database();
             SoftwareInfo = new Software();
             LicenseInfo = new License();

@@ -46,7 +46,6 @@ namespace UpdatePackage
         {
             //По умолчанию информационные сообщения отключены
             reportOnlyError = true;
-            this.reportOnlyError = true;
 
             sqlExt = new SQLExt();
             // SQLExt events are passed on to this class's SqlExt subscribers, so callers see the

@@ -47,8 +47,6 @@ namespace UpdatePackage
         {
             this.reportOnlyError = true;
 
-            this.reportOnlyError = true;
-
             sqlExt = new SQLExt();
             sqlExt.SQLExt_RegisterEvent(new SQLExt.SQLExt_Handler(this.OnSqlExtEvent));
         }

@@ -97,8 +97,6 @@ namespace UpdatePackage
         public UpdatePackage()
         {
             reportOnlyError = true;
-
-            reportOnlyError = true;
         }
 
         private Package packageInfo;

@@ -859,19 +859,16 @@ namespace UpdatePackage
             List<string> result = new List<string>();
             if (String.IsNullOrEmpty(scriptKey)) return result;
 
-            string chosenToUpdate_SqlConnectionStringBuilders_Dictionary_Key;
-
             //Для основных баз данных
             if (scriptKey ==  "FOIS")
             {
                 foreach (string DB_Key in chosenToUpdate_SqlConnectionStringBuilders_Dictionary.Keys)
                 {
-                    chosenToUpdate_SqlConnectionStringBuilders_Dictionary_Key = DB_Key;
-                    if (!chosenToUpdate_SqlConnectionStringBuilders_Dictionary_Key.StartsWith("BO_") && chosenToUpdate_SqlConnectionStringBuilders_Dictionary_Key != "UPDATE" && chosenToUpdate_SqlConnectionStringBuilders_Dictionary_Key != "NSI" && chosenToUpdate_SqlConnectionStringBuilders_Dictionary_Key != "NSI_BO")
+                    if (!DB_Key.StartsWith("BO_") && DB_Key != "UPDATE" && DB_Key != "NSI" && DB_Key != "NSI_BO")
                     {
                         // The list holds InitialCatalog names rather than dictionary keys, because
                         // they are used in the USE statements.
-                        result.Add(chosenToUpdate_SqlConnectionStringBuilders_Dictionary[chosenToUpdate_SqlConnectionStringBuilders_Dictionary_Key].InitialCatalog);
+                        result.Add(chosenToUpdate_SqlConnectionStringBuilders_Dictionary[DB_Key].InitialCatalog);
                     }
                 }
 
@@ -888,10 +885,9 @@ namespace UpdatePackage
             {
                 foreach (string DB_Key in chosenToUpdate_SqlConnectionStringBuilders_Dictionary.Keys)
                 {
-                    chosenToUpdate_SqlConnectionStringBuilders_Dictionary_Key = DB_Key;
-                    if (chosenToUpdate_SqlConnectionStringBuilders_Dictionary_Key.StartsWith("BO_"))
+                    if (DB_Key.StartsWith("BO_"))
                     {
-                        result.Add(chosenToUpdate_SqlConnectionStringBuilders_Dictionary[chosenToUpdate_SqlConnectionStringBuilders_Dictionary_Key].InitialCatalog);
+                        result.Add(chosenToUpdate_SqlConnectionStringBuilders_Dictionary[DB_Key].InitialCatalog);
                     }
                 }
             }
@@ -938,7 +934,7 @@ namespace UpdatePackage
                 FileInfo fi_i = new FileInfo(ParentArray[i]);
                 for (int n = 0; n < uniqueList.Count; n++)
                 {
-                    FileInfo fi_u = new FileInfo(uniqueList[n].ToString());
+                    FileInfo fi_u = new FileInfo(uniqueList[n]);
                     if (fi_u.Name.ToUpper().Replace(" ", "") == fi_i.Name.ToUpper().Replace(" ", ""))
                     {
                         exist = true;

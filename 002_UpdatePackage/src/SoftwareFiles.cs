@@ -656,18 +656,18 @@ namespace UpdatePackage
             {
                 stopwatch_step.Reset(); stopwatch_step.Start();
 
-                if (!reportOnlyError) OnSoftwareEvent(operationName, MsgExtFunc.GetInBrackets(folder.ToString()), null, null);
-                cmd.Parameters["@FolderName"].Value = folder.ToString();
+                if (!reportOnlyError) OnSoftwareEvent(operationName, MsgExtFunc.GetInBrackets(folder), null, null);
+                cmd.Parameters["@FolderName"].Value = folder;
 
                 // A failed delete is reported, but the remaining folders are still tried.
                 if (sqlExt.ExecuteNonQuery(cmd))
                 {
-                    OnSoftwareEvent(operationName, MsgExtFunc.GetInBrackets(folder.ToString()), true, stopwatch_step.Elapsed);
+                    OnSoftwareEvent(operationName, MsgExtFunc.GetInBrackets(folder), true, stopwatch_step.Elapsed);
                     deleteFoldersSuccess_Count++;
                 }
                 else
                 {
-                    OnSoftwareEvent(operationName, MsgExtFunc.GetInBrackets(folder.ToString()), false, stopwatch_step.Elapsed);
+                    OnSoftwareEvent(operationName, MsgExtFunc.GetInBrackets(folder), false, stopwatch_step.Elapsed);
                 }
 
                 stopwatch_step.Stop();
@@ -726,17 +726,17 @@ namespace UpdatePackage
             {
                 stopwatch_step.Reset(); stopwatch_step.Start();
 
-                if (!reportOnlyError) OnSoftwareEvent(operationName, MsgExtFunc.GetInBrackets(file.ToString()), null, null);
-                cmd.Parameters["@FileName"].Value = file.ToString();
+                if (!reportOnlyError) OnSoftwareEvent(operationName, MsgExtFunc.GetInBrackets(file), null, null);
+                cmd.Parameters["@FileName"].Value = file;
 
                 if (sqlExt.ExecuteNonQuery(cmd))
                 {
-                    OnSoftwareEvent(operationName, MsgExtFunc.GetInBrackets(file.ToString()), true, stopwatch_step.Elapsed);
+                    OnSoftwareEvent(operationName, MsgExtFunc.GetInBrackets(file), true, stopwatch_step.Elapsed);
                     deleteFilesSuccess_Count++;
                 }
                 else
                 {
-                    OnSoftwareEvent(operationName, MsgExtFunc.GetInBrackets(file.ToString()), false, stopwatch_step.Elapsed);
+                    OnSoftwareEvent(operationName, MsgExtFunc.GetInBrackets(file), false, stopwatch_step.Elapsed);
                 }
 
                 stopwatch_step.Stop();

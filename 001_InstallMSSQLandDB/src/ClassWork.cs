@@ -69,7 +69,6 @@ namespace InstallMSSQLandDB
       cancelRequested = false;
       //разбивка списка на БД с файлами
       string[] aList = sList.Split(';');//блоки БД и скриптов
-      int progres = 1;
       foreach ( string s in aList )
       {
         // Empty entries, such as the one after a trailing ';', and the entry "FOIS" (compared
@@ -127,8 +126,6 @@ namespace InstallMSSQLandDB
                   {
                     if (Progress != null)
                       Progress(sText, pos);
-
-                    progres++;
                   }
                   else
                   {

@@ -318,7 +318,6 @@ namespace InstallMSSQLandDB
             // SQL Server does not accept GO inside a command, so the script is split into batches
             // on GO lines and each batch is run separately.
             string[] commandStrings = _GoRegex.Split(script);
-            string Tst = "";
             // The connection must be closed on entry; Open throws on an open connection, and this
             // call sits outside the try, so no message is set and finally does not run.
             sqlConn.Open();
@@ -328,18 +327,15 @@ namespace InstallMSSQLandDB
             try
             {
                 command.Connection.ChangeDatabase( sNameDB);
-                int countBatch = 0;
 
                 foreach (string commandString in commandStrings)
                 {
                     if (!_NonWhiteRegex.IsMatch(commandString))
                         continue;
-                    Tst = commandString;
                     command.CommandText = commandString;
                     // The first failing batch ends the run; earlier batches stay applied, since no
                     // transaction wraps them.
                     command.ExecuteNonQuery();
-                    countBatch++;
                 }
                 rs = true;
             }
